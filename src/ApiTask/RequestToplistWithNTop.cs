@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Com.ZalnoVel.Service.ThreadPool;
+using Com.ZalnoVel.Net;
+using Com.ZalnoVel.Model.DataBaseModel;
+using Com.ZalnoVel.Model.Persistent;
+using Com.ZalnoVel.Common;
+
+namespace Com.ZalnoVel.Service.ApiTask
+{
+    /// <summary>
+    /// Loads rankings with their top books and fills cover link and preview text per list.
+    /// </summary>
+    public class RequestToplistWithNTop : Work
+    {
+        private string bookSize;
+
+        public RequestToplistWithNTop(int size)
+        {
+            bookSize = size.ToString();
+        }
+
+        protected override void ConstructArgs()
+        {
+            Args = new WorkEventArgs();
+            Args.Result = null;
+        }
+
+        public override async Task Execute()
+        {
+            HttpRes res = await ApiPool.Instance.ToplistGetTopListWithNTop(bookSize);
+            if (res.IsOk)
+            {
+                // Only the lists under the first entry are read.
+                ICollection<ToplistWithNTopItem> firstLevel = res.ToArray<ToplistWithNTopItem>("data.entry[0].lists");
+                for (int i=0; i < firstLevel.Count; i++) {
+                    ToplistWithNTopItem item = firstLevel.ElementAt(i);
+                    item.TB1   = item.ToplistName;
+                    // Books are read by list index, so i must match the position of item in
+                    // firstLevel.
+                    item.Books = res.ToArray<BookInList>("data.entry[0].lists["+i+"].books");
+                    if (item.Books.Count > 0)
+                    {
+                        BookInList val0 = item.Books.ElementAt(0);
+                        int bookId = val0.BookId;
+                        string imageUrl = bookId.ToString();
+                        // Pads the book id to at least seven digits for the four-digit and
+                        // remainder path parts; 56 becomes "0000056", giving "0000/056".
+                        while(imageUrl.Length<7)
+                            imageUrl = "0" + imageUrl;
+                        item.ImageUrl="http://img1.covers.example/"+val0.RpID+"/"+imageUrl.Substring(0,4)+"/"+imageUrl.Substring(4,imageUrl.Length-4)+"/cover.jpg";
+
+                        string txt = "";
+                        // Preview text holds at most the first three book names.
+                        for(int j=0;j<3 && j < item.Books.Count;j++)
+                        {
+                            txt += item.Books.ElementAt(j).BookName+"\n";
+                        }
+                        item.TB2 = txt;
+                    }
+                }
+                this.Args.Result = firstLevel;
+            }
+        }
+    }
+}
