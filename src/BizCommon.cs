@@ -1,4 +1,3 @@
-using BizModel;
 using System;
 using System.Threading.Tasks;
 using Windows.Storage;

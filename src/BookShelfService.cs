@@ -6,17 +6,13 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;
 using Com.ZalnoVel.Common;
-using Com.ZalnoVel.Common.JsonHelper;
 using Com.ZalnoVel.Common.Logger;
 using Com.ZalnoVel.Common.Util;
 using Com.ZalnoVel.Model.DataBaseModel;
 using Com.ZalnoVel.Model.DataModel;
-using Com.ZalnoVel.Model.NetModel.Request;
-using Com.ZalnoVel.Model.NetModel.Response;
 using Com.ZalnoVel.Model.Persistent;
 using Com.ZalnoVel.Service.ApiTask;
 using Com.ZalnoVel.Service.Database;
-using Com.ZalnoVel.Service.DownloadManager;
 using Com.ZalnoVel.Service.ThreadPool;
 
 namespace Com.ZalnoVel.Service
@@ -79,7 +75,7 @@ namespace Com.ZalnoVel.Service
         {
             BookSyncResult result = args.Result as BookSyncResult;
 
-            if (args.Status == WorkEventArgs.WorkEventStatus.Finished)
+            if (args.Status == WorkStatus.SUCCESS)
             {
                 // SingleOrDefault throws if more than one entry matches. Keys are unique per RpID
                 // and BookId, so at most one entry is expected.
@@ -125,7 +121,7 @@ namespace Com.ZalnoVel.Service
         void Instance_BookChapterInfoSyncEnded(object sender, WorkEventArgs args)
         {
             ChapterInfoSyncResult result = args.Result as ChapterInfoSyncResult;
-            if (args.Status == WorkEventArgs.WorkEventStatus.Finished)
+            if (args.Status == WorkStatus.SUCCESS)
             {
                 if (UserBookDict.ContainsKey(result.RpID + "_" + result.BookId))
                 {
@@ -240,7 +236,7 @@ namespace Com.ZalnoVel.Service
 
         private void CoverDownloaded_Ended(object sender, WorkEventArgs args)
         {
-            if (args.Status == WorkEventArgs.WorkEventStatus.Finished)
+            if (args.Status == WorkStatus.SUCCESS)
             {
                 CoverDownloadEndResult result = args.Result as CoverDownloadEndResult;
                 // The cover update is sent to the UI thread because it changes a bound BookData
@@ -583,7 +579,7 @@ namespace Com.ZalnoVel.Service
         /// </summary>
         void Instance_BookChapterDownloadPrepared(object sender, WorkEventArgs args)
         {
-            if (args.Status == WorkEventArgs.WorkEventStatus.Finished)
+            if (args.Status == WorkStatus.SUCCESS)
             {
                 var analyzeResult = args.Result as BookChapterDownloadPreparedResult;
                 if (booksTobeSuspend.Contains(analyzeResult.RpId + "_" + analyzeResult.BookId))
@@ -610,6 +606,10 @@ namespace Com.ZalnoVel.Service
                 {
                     booksTobeSuspend.Remove(rpId + "_" + bookId);
                 }
+            }
+            else if (!booksTobeSuspend.Contains(rpId + "_" + bookId))
+            {
+                booksTobeSuspend.Add(rpId + "_" + bookId);
             }
 
             return returnResult;

@@ -101,7 +101,7 @@ namespace Com.ZalnoVel.Service.ApiTask
         private bool CheckExist()
         {
             // The lookup uses the current signed-in user ID, not any user tied to SDID.
-            Book userbook = DBService.UserUBook(ApiPoolData.Instance.UserID, RpId, BookId);
+            UserBook userbook = DBService.UserUBook(ApiPoolData.Instance.UserID, RpId, BookId);
             return (userbook != null);
         }
 

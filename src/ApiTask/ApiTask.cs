@@ -4,7 +4,6 @@ using System.Text;
 using Com.ZalnoVel.Net;
 using System.Threading.Tasks;
 using Com.ZalnoVel.Model.DataBaseModel;
-using Com.ZalnoVel.Model.ApiModel;
 using Com.ZalnoVel.Service.ThreadPool;
 using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Common.Util;
@@ -12,7 +11,6 @@ using Com.ZalnoVel.Service.Database;
 using BCCrypto;
 using SnbDecodeWinRT;
 using Com.ZalnoVel.Service;
-using Com.ZalnoVel.Common.Notify;
 using Windows.Storage;
 
 namespace Com.ZalnoVel.Service.ApiTask

@@ -2,9 +2,7 @@ using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Model.DataBaseModel;
 using Com.ZalnoVel.Model.Persistent;
 using Com.ZalnoVel.Net;
-using Com.ZalnoVel.Service.BC;
 using Com.ZalnoVel.Service.Database;
-using Com.ZalnoVel.Service.Log;
 using Com.ZalnoVel.Service.ThreadPool;
 
 namespace Com.ZalnoVel.Service.ApiTask

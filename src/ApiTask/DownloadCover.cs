@@ -59,6 +59,7 @@ namespace Com.ZalnoVel.Service.ApiTask
                 // Listeners of Ended read this result; if Execute fails before this point, Result
                 // is still null as set in ConstructArgs.
                 Args.Result = coverResult;
+                Args.Status = WorkStatus.SUCCESS;
     
         }
     }

@@ -5,11 +5,8 @@ using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Model.DataBaseModel;
 using Com.ZalnoVel.Model.Persistent;
 using Com.ZalnoVel.Net;
-using Com.ZalnoVel.Service.BC;
 using Com.ZalnoVel.Service.Database;
-using Com.ZalnoVel.Service.Log;
 using Com.ZalnoVel.Service.ThreadPool;
-using Com.ZalnoVel.Service.FileManager;
 using SnbDecodeWinRT;
 
 namespace Com.ZalnoVel.Service.ApiTask
@@ -88,7 +85,7 @@ namespace Com.ZalnoVel.Service.ApiTask
 
             // Counts are only touched after the chapter is stored as Done, so a failed status
             // write never raises the local count.
-            if (!await DBService.UpdateChapterDownloadStatus(_chapter.RpID, _chapter.BookId, _chapter.ChapterID, (int)Chapter.DownloadStatus.Done))
+            if (!await DBService.UpdateChapterDownloadStatus(_chapter.RpID, _chapter.BookId, _chapter.ChapterID, 1))
             {
                 NotifyUI(false);
                 return;
@@ -115,21 +112,5 @@ namespace Com.ZalnoVel.Service.ApiTask
         {
             StateManager.Instance.OnChapterDownloadEnded(_chapter.RpID, _chapter.BookId, _chapter.ChapterID, isSuccess);
         }
-    }
-
-    /// <summary>
-    /// Result placed in Args for listeners of a single chapter download; only the ids and IsSuccess
-    /// are set by DownloadSnb.
-    /// </summary>
-    public class ChapterDownloadResult
-    {
-        public int RpID { get; set; }
-        public int BookId { get; set; }
-        public int ChapterID { get; set; }
-
-        public bool IsSuccess { get; set; }
-        public int ChapterCount { get; set; }
-        public int LocalChapterCount { get; set; }
-        public int ChapterCountHasTried { get; set; }
     }
 }

@@ -7,11 +7,8 @@ using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Model.DataBaseModel;
 using Com.ZalnoVel.Model.Persistent;
 using Com.ZalnoVel.Net;
-using Com.ZalnoVel.Service.BC;
 using Com.ZalnoVel.Service.Database;
-using Com.ZalnoVel.Service.Log;
 using Com.ZalnoVel.Service.ThreadPool;
-using Com.ZalnoVel.Service.FileManager;
 using SnbDecodeWinRT;
 
 namespace Com.ZalnoVel.Service.ApiTask

@@ -1,7 +1,6 @@
 using Com.ZalnoVel.Model.DataBaseModel;
 using Com.ZalnoVel.Model.Persistent;
 using Com.ZalnoVel.Service.Database;
-using Com.ZalnoVel.Service.MSLogs;
 using Com.ZalnoVel.Service.ThreadPool;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Com.ZalnoVel.Common.Util;
 using Com.ZalnoVel.Model.DataBaseModel;
 using Com.ZalnoVel.Net;
-using Com.ZalnoVel.Service.Lang;
 using Com.ZalnoVel.Service.ThreadPool;
 using System;
 using System.Collections.Generic;

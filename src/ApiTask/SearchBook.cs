@@ -1,9 +1,7 @@
 using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Model.Persistent;
-using Com.ZalnoVel.Model.Server;
 using Com.ZalnoVel.Net;
 using Com.ZalnoVel.Service.ThreadPool;
-using Com.ZalnoVel.Service.Util;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Model.Persistent;
 using Com.ZalnoVel.Service.Database;
 using Com.ZalnoVel.Service.ThreadPool;
-using Com.ZalnoVel.Service.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -161,6 +161,7 @@ namespace Com.ZalnoVel.Service.ApiTask
                     result.BookId = book.BookId;
                     result.CoverLocalPath = book.CoverImageLocalURL;
                     args.Result = result;
+                    args.Status = WorkStatus.SUCCESS;
                     if (CoverDownloaded != null)
                     {
                         CoverDownloaded(this, args);
@@ -300,7 +301,7 @@ namespace Com.ZalnoVel.Service.ApiTask
                 // shelf; this includes books that are already present locally.
                 if (!bookMap.ContainsKey(bookIdItem) && !localBook.IsReserved)
                 {
-                    DBService.RemoveUserBook(user.UserId, user.Sdid, localBook.BookId, localBook.RpID);
+                    DBService.RemoveUserBook(user.UserId, user.Sdid, localBook.RpID, localBook.BookId);
                 }
             }
             localbooks.Clear();

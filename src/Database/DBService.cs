@@ -7,7 +7,6 @@ using Com.ZalnoVel.Model.DataBaseModel;
 using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Model.DataModel;
 using Com.ZalnoVel.Model.Persistent;
-using Com.ZalnoVel.Common.Service.Database;
 using System.Text;
 using Com.ZalnoVel.Common.Util;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Com.ZalnoVel.Model.ViewModel;
 
 namespace Com.ZalnoVel.Service.EBook
 {

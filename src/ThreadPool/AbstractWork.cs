@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Com.ZalnoVel.Service.ThreadPool
 {
-    public abstract class AbstractWork : Work
+    public abstract class AbstractWork : IWork
     {
         //任务状态
         private int state = 0;

@@ -125,9 +125,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
                     Work work = node.Value;
                     if (work.IsSuspended)
                     {
-                        // A suspended work that is also in the new batch takes the place of its
-                        // entry in the new list.
-                        ts.Find((T)value).Value = (T)value;
+                        // A suspended work that is not in the new batch stays queued.
+                        ts.AddLast(node.Value);
                     }
                     else
                     {

@@ -5,7 +5,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
     /// This is the contract that the factories and futures drive. The state changes are in
     /// AbstractWork.
     /// </summary>
-    public interface Work
+    public interface IWork
     {
         /// <summary>
         /// 取消任务

@@ -12,6 +12,10 @@ namespace Com.ZalnoVel.Service.ThreadPool
 
         public virtual WorkEventArgs Args { get; set; }
 
+        protected virtual void ConstructArgs() { Args = new WorkEventArgs(); }
+
+        public virtual Task Execute() { return Task.CompletedTask; }
+
         #region internal
 
         internal virtual bool Suspend()

@@ -4,6 +4,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
 {
     public class WorkEventArgs : EventArgs
     {
+        public WorkEventArgs() { Status = WorkStatus.FAILURE; }
+
         /// <summary>
         /// 结果数据
         /// </summary>

@@ -6,6 +6,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         /// ERROR marks a failed download or a failed chapter info sync.
         /// </summary>
         SUCCESS = 0,
-        ERROR = 1
+        ERROR = 1,
+        FAILURE = ERROR
     }
 }
