@@ -1136,11 +1136,10 @@ namespace Com.ZalnoVel.Service.Database
             UserBook userBook = UserUBook(userId, rpId, bookId);
             if (userBook != null)
             {
-                // The check compares the stored total with downloadedCount while the write stores
-                // the sum, so an update happens whenever the incoming counts differ from what
-                // would be written.
-                if (userBook.TotalReadableChapterCount != downloadedCount ||
-                    userBook.TotalReadableChapterCount - userBook.DownloadedReadableChapterCount != undownloadedCount)
+                // An update happens whenever the incoming counts differ from what would be
+                // written.
+                if (userBook.TotalReadableChapterCount != downloadedCount + undownloadedCount ||
+                    userBook.DownloadedReadableChapterCount != downloadedCount)
                 {
                     // Total is downloaded plus not downloaded, e.g. 12 and 8 give 20.
                     userBook.TotalReadableChapterCount = downloadedCount + undownloadedCount;

@@ -143,24 +143,20 @@ namespace SnbDecodeWinRT
     }
 
     /// <summary>
-    /// Keeps the device serial number and the device's RSA-2048 key for the process.
+    /// Checks the device serial number and keeps the device's RSA-2048 key for the process.
     /// </summary>
     public static class RsaManager
     {
         private static readonly object _lock = new object();
         private static RSA _rsa;
 
-        /// <summary>The serial number given to InitAsync.</summary>
-        public static string Sn { get; private set; }
-
-        /// <summary>Keeps sn; ArgumentException when it is null or empty.</summary>
+        /// <summary>ArgumentException when sn is null or empty.</summary>
         public static Task InitAsync(string sn)
         {
             if (string.IsNullOrEmpty(sn))
             {
                 throw new ArgumentException("The serial number is empty.", nameof(sn));
             }
-            Sn = sn;
             return Task.CompletedTask;
         }
 
