@@ -26,7 +26,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                await SignInAndSync(1002);
+                await TestEnv.SignInAndSync(1002);
                 var all = await Order(new QueryAllChapters(1, 1002));
                 Assert.True(all.Succeed);
                 Assert.Equal(new[] { (23, 5, 1), (24, 8, 1) }, Chapters(all));
@@ -47,7 +47,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                string sdid = await SignInAndSync(1002);
+                string sdid = await TestEnv.SignInAndSync(1002);
                 Assert.Equal(-3, (await SnbEngine.OpenTextChapter(sdid, 1, 1002, 23)).ReturnCode);
                 var poor = await Order(new OrderMultiChapter(1, 1002, 23, 2));
                 Assert.False(poor.Succeed);
@@ -87,7 +87,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                string sdid = await SignInAndSync(1002);
+                string sdid = await TestEnv.SignInAndSync(1002);
                 store.SetBalance("reader", 20);
                 var bought = await Order(new OrderAllChapter(1, 1002));
                 Assert.True(bought.Succeed);
@@ -124,7 +124,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                string sdid = await SignInAndSync(1002);
+                string sdid = await TestEnv.SignInAndSync(1002);
                 var empty = await TestEnv.Run(new OrderDownloadMultiChapter(sdid, 1, 1002, 0, new List<int>()), w => ThreadPoolUtils.PayBook(w));
                 Assert.Equal(StringHelper.GetStringByID("SID_Download_GetChapterFailed"), ((DownloadResult)empty.Result).FailedInfo);
                 var unknown = await TestEnv.Run(new OrderDownloadMultiChapter(sdid, 1, 1002, 0, 99), w => ThreadPoolUtils.PayBook(w));
@@ -147,17 +147,6 @@ namespace Com.ZalnoVel.Tests
         private static (int, int, int)[] Chapters(OrderResult result)
         {
             return ((Order)result.SucceedInfo).Chpaters.Select(c => (c.ChapterId, c.Price, c.IsOrdered)).ToArray();
-        }
-
-        private static async Task<string> SignInAndSync(int bookId)
-        {
-            Assert.Equal(WorkStatus.SUCCESS, (await TestEnv.Run(new ClientLogin("reader", "secret123"), w => ThreadPoolUtils.Common(w))).Status);
-            Assert.Equal(WorkStatus.SUCCESS, (await TestEnv.Run(new DeviceLogin(), w => ThreadPoolUtils.Common(w))).Status);
-            var info = await TestEnv.Run(new RequestBookBasicInfo(1, bookId), w => ThreadPoolUtils.DetailDownload(w));
-            DBService.UpdateUserBook(ApiPoolData.Instance.UserID, ((RequestBookBasicInfoResualt)info.Result).rusualtBook);
-            var sync = await TestEnv.Run(new SyncBook(1, bookId, ApiPoolData.Instance.UserID), w => ThreadPoolUtils.SyncBook(w));
-            Assert.True(((SyncBookEndResult)sync.Result).IsSuccess);
-            return ApiPoolData.Instance.SDID;
         }
     }
 }

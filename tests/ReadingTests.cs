@@ -46,7 +46,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                string sdid = await SignInAndSync(1001, download: true);
+                string sdid = await TestEnv.SignInAndSync(1001, download: true);
                 var text = await SnbEngine.OpenTextChapter(sdid, 1, 1001, 12);
                 Assert.Equal(0, text.ReturnCode);
                 Assert.Equal("整理书架时，她在一本旧诗集里发现了一封没有寄出的信。\n信纸已经发黄，字迹却依然清楚。", text.ContentStr);
@@ -65,7 +65,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                string sdid = await SignInAndSync(1002, download: false);
+                string sdid = await TestEnv.SignInAndSync(1002);
                 var paid = DBService.BookChapter(1, 1002, 23);
                 var got = await TestEnv.Run(new DownloadSnb(paid, 0), w => ThreadPoolUtils.DownloadPayiedChapter(w));
                 Assert.True(((ChapterDownloadResult)got.Result).IsSuccess);
@@ -86,31 +86,6 @@ namespace Com.ZalnoVel.Tests
                 Assert.Equal(-3, wrong.ReturnCode);
                 Assert.Null(wrong.Content);
             }
-        }
-
-        private static async Task<string> SignInAndSync(int bookId, bool download)
-        {
-            Assert.Equal(WorkStatus.SUCCESS, (await TestEnv.Run(new ClientLogin("reader", "secret123"), w => ThreadPoolUtils.Common(w))).Status);
-            Assert.Equal(WorkStatus.SUCCESS, (await TestEnv.Run(new DeviceLogin(), w => ThreadPoolUtils.Common(w))).Status);
-            var info = await TestEnv.Run(new RequestBookBasicInfo(1, bookId), w => ThreadPoolUtils.DetailDownload(w));
-            DBService.UpdateUserBook(ApiPoolData.Instance.UserID, ((RequestBookBasicInfoResualt)info.Result).rusualtBook);
-            var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            WorkEventHandler onBook = (s, e) => ended.TrySetResult(true);
-            StateManager.Instance.BookSyncEnded += onBook;
-            try
-            {
-                var sync = await TestEnv.Run(new SyncBook(1, bookId, ApiPoolData.Instance.UserID) { NeedDownloadChapter = download }, w => ThreadPoolUtils.SyncBook(w));
-                Assert.True(((SyncBookEndResult)sync.Result).IsSuccess);
-                if (download)
-                {
-                    await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
-                }
-            }
-            finally
-            {
-                StateManager.Instance.BookSyncEnded -= onBook;
-            }
-            return ApiPoolData.Instance.SDID;
         }
     }
 }

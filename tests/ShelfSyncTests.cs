@@ -23,11 +23,6 @@ namespace Com.ZalnoVel.Tests
 
         private static Task<WorkEventArgs> Common(Work work) => TestEnv.Run(work, w => ThreadPoolUtils.Common(w));
 
-        private static async Task Login(string user = "reader", string password = "secret123")
-        {
-            Assert.Equal(WorkStatus.SUCCESS, (await Common(new ClientLogin(user, password))).Status);
-            Assert.Equal(WorkStatus.SUCCESS, (await Common(new DeviceLogin())).Status);
-        }
 
         private static async Task SyncShelf()
         {
@@ -73,7 +68,7 @@ namespace Com.ZalnoVel.Tests
             string dir = await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                await Login();
+                await TestEnv.SignIn();
                 await SyncShelf();
                 BookShelfService shelf = BookShelfService.Instance;
                 BookData book = Assert.Single(shelf.UserBooks);
@@ -105,7 +100,7 @@ namespace Com.ZalnoVel.Tests
             DBService.UpdateUserBook(Default, new Book { RpID = 1, BookId = 1002, Name = "星河远航记" });
             using (var store = TestEnv.StartStore())
             {
-                await Login("reader2", "secret456");
+                await TestEnv.SignIn("reader2", "secret456");
                 var added = await TestEnv.Run(new AddShelf("SD0000010002", 1, 1001), w => ThreadPoolUtils.ShelfWork(w));
                 Assert.True(((ShelfResult)added.Result).Succeed);
                 Assert.Equal(new[] { "1_1001" }, await ServerShelf());
@@ -124,7 +119,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                await Login("reader2", "secret456");
+                await TestEnv.SignIn("reader2", "secret456");
                 DBService.UpdateUserBook("10002", new Book { RpID = 1, BookId = 1002, Name = "星河远航记" });
                 var args = await TestEnv.Run(new AddShelf("SD0000010002", 1, 1002), w => ThreadPoolUtils.ShelfWork(w));
                 var result = (ShelfResult)args.Result;
@@ -141,7 +136,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                await Login();
+                await TestEnv.SignIn();
                 var book = new Book { RpID = 1, BookId = 1001, Name = "青石镇的春天" };
                 DBService.UpdateUserBook("10001", book);
                 Task<WorkEventArgs> Delete() => TestEnv.Run(new DeleteBook("10001", "SD0000010001", 1, 1001), w => ThreadPoolUtils.DeleteBook(w));
@@ -178,7 +173,7 @@ namespace Com.ZalnoVel.Tests
             string dir = await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                await Login();
+                await TestEnv.SignIn();
                 await SyncShelf();
                 var info = await TestEnv.Run(new SyncBookChapterInfo(1, 1001, "10001"), w => ThreadPoolUtils.SyncBook(w));
                 Assert.Equal(WorkStatus.SUCCESS, info.Status);

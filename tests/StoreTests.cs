@@ -125,7 +125,7 @@ namespace Com.ZalnoVel.Tests
                 var first = await Result<RequestResult>(new RequestBookChaptersByPageNo(1, 1002, 1, 3), ThreadPoolUtils.DetailDownload);
                 Assert.Equal(new[] { 21, 22, 23 }, first.chapterList.Select(c => c.ChapterID));
 
-                await SignInAndSync(1002);
+                await TestEnv.SignInAndSync(1002);
                 var urls = await TestEnv.Run(new RequestDownUrl(1, 1002, "21,23", 0), w => ThreadPoolUtils.DetailDownload(w));
                 Assert.Equal(WorkStatus.SUCCESS, urls.Status);
                 var links = (ICollection<ChapterDownloadInfo>)urls.Result;
@@ -145,7 +145,7 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                await SignInAndSync(1001);
+                await TestEnv.SignInAndSync(1001);
                 Assert.NotNull(await Result<BookRate>(new BookComment(1, 1001), ThreadPoolUtils.DetailDownload));
                 Assert.Null(await Result<BookRate>(new BookComment(1, 9), ThreadPoolUtils.DetailDownload));
                 Assert.Equal((1, 1), await CommentCounts(1, 10));
@@ -172,17 +172,6 @@ namespace Com.ZalnoVel.Tests
         private static async Task<T> Result<T>(Work work, Action<Work[]> queue)
         {
             return (T)(await TestEnv.Run(work, w => queue(new[] { w }))).Result;
-        }
-
-        private static async Task<string> SignInAndSync(int bookId)
-        {
-            Assert.Equal(WorkStatus.SUCCESS, (await TestEnv.Run(new ClientLogin("reader", "secret123"), w => ThreadPoolUtils.Common(w))).Status);
-            Assert.Equal(WorkStatus.SUCCESS, (await TestEnv.Run(new DeviceLogin(), w => ThreadPoolUtils.Common(w))).Status);
-            var info = await TestEnv.Run(new RequestBookBasicInfo(1, bookId), w => ThreadPoolUtils.DetailDownload(w));
-            DBService.UpdateUserBook(ApiPoolData.Instance.UserID, ((RequestBookBasicInfoResualt)info.Result).rusualtBook);
-            var sync = await TestEnv.Run(new SyncBook(1, bookId, ApiPoolData.Instance.UserID), w => ThreadPoolUtils.SyncBook(w));
-            Assert.True(((SyncBookEndResult)sync.Result).IsSuccess);
-            return ApiPoolData.Instance.SDID;
         }
     }
 }

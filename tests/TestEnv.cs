@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using BookServer;
 using Com.ZalnoVel.Common;
 using Com.ZalnoVel.Net;
+using Com.ZalnoVel.Service.ApiTask;
 using Com.ZalnoVel.Service.Database;
 using Com.ZalnoVel.Service.ThreadPool;
 using Windows.Storage;
@@ -53,6 +54,38 @@ namespace Com.ZalnoVel.Tests
             work.Ended += (s, e) => ended.TrySetResult(e);
             queue(work);
             return ended.Task.WaitAsync(TimeSpan.FromSeconds(seconds));
+        }
+
+        /// <summary>Account login, then device login, as the app signs a reader in.</summary>
+        public static async Task SignIn(string user = "reader", string password = "secret123")
+        {
+            Assert.Equal(WorkStatus.SUCCESS, (await Run(new ClientLogin(user, password), w => ThreadPoolUtils.Common(w))).Status);
+            Assert.Equal(WorkStatus.SUCCESS, (await Run(new DeviceLogin(), w => ThreadPoolUtils.Common(w))).Status);
+        }
+
+        /// <summary>Signs the reader in, stores the store's book and syncs its chapters (and downloads them); gives the sdid.</summary>
+        public static async Task<string> SignInAndSync(int bookId, bool download = false)
+        {
+            await SignIn();
+            var info = await Run(new RequestBookBasicInfo(1, bookId), w => ThreadPoolUtils.DetailDownload(w));
+            DBService.UpdateUserBook(ApiPoolData.Instance.UserID, ((RequestBookBasicInfoResualt)info.Result).rusualtBook);
+            var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            WorkEventHandler onBook = (s, e) => ended.TrySetResult(true);
+            StateManager.Instance.BookSyncEnded += onBook;
+            try
+            {
+                var sync = await Run(new SyncBook(1, bookId, ApiPoolData.Instance.UserID) { NeedDownloadChapter = download }, w => ThreadPoolUtils.SyncBook(w));
+                Assert.True(((SyncBookEndResult)sync.Result).IsSuccess);
+                if (download)
+                {
+                    await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                }
+            }
+            finally
+            {
+                StateManager.Instance.BookSyncEnded -= onBook;
+            }
+            return ApiPoolData.Instance.SDID;
         }
     }
 }
