@@ -594,7 +594,7 @@ namespace Com.ZalnoVel.Service
 
         /// <summary>
         /// Returns true only if the suspension takes effect now. A successful suspension also
-        /// removes any pending retry for the book.
+        /// removes any pending retry for the book; otherwise the book is kept for a retry.
         /// </summary>
         public bool SuspendSyncBook(int rpId, int bookId)
         {
