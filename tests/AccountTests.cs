@@ -15,15 +15,6 @@ namespace Com.ZalnoVel.Tests
     {
         private static Task<WorkEventArgs> Common(Work work) => TestEnv.Run(work, w => ThreadPoolUtils.Common(w));
 
-        private static void Relaunch()
-        {
-            var data = ApiPoolData.Instance;
-            data.UserID = data.SDID = data.SN = data.LocalSN = null;
-            data.Balance = 0;
-            data.UserStatus = UserStatus.DEFAULT;
-            data.IsGetSystemTokenSuccess = false;
-        }
-
         // Account login: certificate, user info and balance, auto-login and last user stored; a second login keeps the identity.
         [Fact]
         public async Task ClientLoginStoresCertificateUserAndAutoLogin()
@@ -45,7 +36,7 @@ namespace Com.ZalnoVel.Tests
                 Assert.Equal("10001", DBService.GetLastLoginUser().UserId);
 
                 store.SetBalance("reader", 5);
-                Relaunch();
+                TestEnv.ClearSession();
                 Assert.Equal(WorkStatus.SUCCESS, (await Common(new ClientLogin("reader", "secret123"))).Status);
                 User again = DBService.CurrentUser();
                 Assert.Equal((user.Id, user.SN, user.PfxBase64), (again.Id, again.SN, again.PfxBase64));
@@ -67,7 +58,7 @@ namespace Com.ZalnoVel.Tests
                 Assert.Equal("SD0000010001", ApiPoolData.Instance.SDID);
                 Assert.Equal(DBService.CurrentUser().SN, ApiPoolData.Instance.SN);
 
-                Relaunch();
+                TestEnv.ClearSession();
                 var ended = new TaskCompletionSource<WorkEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
                 ThreadPoolUtils.Common(new AutoLogin { AutoLoginEnd = (s, e) => ended.TrySetResult(e) });
                 Assert.Equal(WorkStatus.SUCCESS, (await ended.Task.WaitAsync(TimeSpan.FromSeconds(30))).Status);
@@ -88,7 +79,7 @@ namespace Com.ZalnoVel.Tests
                 await Common(new ClientLogin("reader", "secret123"));
                 DBService.UpdateUserBook("10001", new Book { RpID = 1, BookId = 1001, Name = "青石镇的春天" });
             }
-            Relaunch();
+            TestEnv.ClearSession();
             var args = await Common(new OffLineLogin());
             Assert.Equal(WorkStatus.SUCCESS, args.Status);
             Assert.Equal(UserStatus.OFFLINE, ApiPoolData.Instance.UserStatus);

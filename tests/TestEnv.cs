@@ -32,11 +32,18 @@ namespace Com.ZalnoVel.Tests
             GlobleData.CoverStorageFolder = new StorageFolder(Path.Combine(dir, "covers"));
             File.Copy(Path.Combine(Assets, "sys.db"), Path.Combine(dir, "sys.db"));
             await DBUtils.InitAsync(new Dictionary<string, string> { { "biz", Path.Combine(dir, "biz.db") }, { "sys", Path.Combine(dir, "sys.db") } });
+            ClearSession();
+            return dir;
+        }
+
+        /// <summary>The session data as a new launch of the app finds it.</summary>
+        public static void ClearSession()
+        {
             var data = ApiPoolData.Instance;
             data.UserID = data.SDID = data.SN = data.LocalSN = null;
             data.Balance = data.UserLevel = 0;
             data.UserStatus = UserStatus.DEFAULT;
-            return dir;
+            data.IsGetSystemTokenSuccess = false;
         }
 
         /// <summary>A new store (empty orders, balances at 0) that ApiPool talks to; dispose it at the end.</summary>
