@@ -24,7 +24,7 @@ namespace Com.ZalnoVel.Tests
         private static Task<WorkEventArgs> Common(Work work) => TestEnv.Run(work, w => ThreadPoolUtils.Common(w));
 
 
-        private static async Task SyncShelf()
+        private static async Task SyncShelf(bool needSyncChapterInfo = false)
         {
             var synced = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             EventHandler onSynced = (s, e) => synced.TrySetResult(true);
@@ -33,7 +33,7 @@ namespace Com.ZalnoVel.Tests
             shelf.OnBookInfoSyncEnded += onSynced;
             try
             {
-                Assert.True(shelf.RaiseSyncShelf());
+                Assert.True(shelf.RaiseSyncShelf(needSyncChapterInfo));
                 await synced.Task.WaitAsync(TimeSpan.FromSeconds(30));
             }
             finally
@@ -89,6 +89,23 @@ namespace Com.ZalnoVel.Tests
             }
         }
 
+        // A sync with chapter info ends when its books leave StateManager, so the next sync brings the store's new book.
+        [Fact]
+        public async Task SyncAfterChapterInfoSyncReachesStore()
+        {
+            await TestEnv.FreshAsync();
+            using (var store = TestEnv.StartStore())
+            {
+                await TestEnv.SignIn();
+                await SyncShelf(true);
+                await Until(() => Task.FromResult(DBService.BookChapters(1, 1001).Count == 3
+                    && !StateManager.Instance.GetChapterCountInfo(1, 1001, out _, out _, out _)));
+                Assert.True((await ApiPool.Instance.ShelfAdd("SD0000010001", 1, 1002)).IsOk);
+                await SyncShelf();
+                Assert.Contains(BookShelfService.Instance.UserBooks, b => b.BookId == 1002);
+            }
+        }
+
         // Add to shelf, then merge: the default user's own books go to the signed-in user's store shelf and leave the
         // default user, who keeps the reserved book.
         [Fact]
@@ -129,7 +146,8 @@ namespace Com.ZalnoVel.Tests
             }
         }
 
-        // Delete: offline only flags the book; signed out it is removed locally only; online it leaves the store too.
+        // Delete: offline only flags the book, and the next sync deletes it on the store; signed out it is removed
+        // locally only; online it leaves the store too.
         [Fact]
         public async Task DeleteBookOfflineAndOnline()
         {
@@ -152,6 +170,10 @@ namespace Com.ZalnoVel.Tests
                 }
                 Assert.True(DBService.UserUBook("10001", 1, 1001).IsDeleted);
                 Assert.Equal(new[] { "1_1001" }, await ServerShelf());
+                await SyncShelf();
+                await Until(async () => (await ServerShelf()).Count == 0);
+                Assert.True((await ApiPool.Instance.ShelfAdd("SD0000010001", 1, 1001)).IsOk);
+                DBService.UpdateUserBook("10001", book);
 
                 ApiPoolData.Instance.UserStatus = UserStatus.OFFLINE;
                 Assert.Equal(WorkStatus.FAILURE, (await Delete()).Status);

@@ -22,7 +22,8 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                Assert.Equal(2, (await Result<ICollection<Category>>(new RequestCategory(), ThreadPoolUtils.FetchCategory)).Count);
+                var categories = await Result<ICollection<Category>>(new RequestCategory(), ThreadPoolUtils.FetchCategory);
+                Assert.Equal(new[] { (1, "都市生活", 1), (2, "科幻未来", 1) }, categories.Select(c => (c.CategoryId, c.CategoryName, c.BookCount)));
                 var tops = await Result<ICollection<CategoryWithNTopItem>>(new RequestCategoryWithNTop(1, 0), ThreadPoolUtils.FetchCategory);
                 Assert.Equal(new[] { "都市生活", "科幻未来" }, tops.Select(c => c.TB1));
                 var scifi = tops.Last();
@@ -49,7 +50,8 @@ namespace Com.ZalnoVel.Tests
             await TestEnv.FreshAsync();
             using (var store = TestEnv.StartStore())
             {
-                Assert.Equal(2, (await Result<ICollection<Toplist>>(new RequestToplist(), ThreadPoolUtils.FetchToplist)).Count);
+                var toplists = await Result<ICollection<Toplist>>(new RequestToplist(), ThreadPoolUtils.FetchToplist);
+                Assert.Equal(new[] { ("1", "点击榜", 2), ("2", "新书榜", 2) }, toplists.Select(t => (t.ToplistId, t.ToplistName, t.BookCount)));
                 var tops = await Result<ICollection<ToplistWithNTopItem>>(new RequestToplistWithNTop(1), ThreadPoolUtils.FetchToplist);
                 Assert.Equal(new[] { "点击榜", "新书榜" }, tops.Select(t => t.TB1));
                 Assert.Equal(new[] { 1002 }, tops.First().Books.Select(b => b.BookId));
@@ -74,7 +76,9 @@ namespace Com.ZalnoVel.Tests
                 Assert.Equal(new[] { 1001 }, await NewBooks(2, 1, 0));
                 Assert.Equal(new[] { 1002 }, await NewBooks(1, 10, 1));
                 Assert.Null(await Result<ICollection<BookItem>>(new RequestNewbookList(1, 10, 2), ThreadPoolUtils.FetchNewbooks));
-                Assert.Equal(2, (await Result<ICollection<Activity>>(new RequestTips(), ThreadPoolUtils.FetchActivity)).Count);
+                var tips = await Result<ICollection<Activity>>(new RequestTips(), ThreadPoolUtils.FetchActivity);
+                Assert.Equal(new[] { (1, "新书上架", 1, 1002), (2, "春日书单", 1, 1001) }, tips.Select(t => (t.TipId, t.Title, t.RpID, t.BookId)));
+                Assert.Equal("《星河远航记》前两章免费阅读。", tips.First().Content);
             }
         }
 
@@ -146,13 +150,16 @@ namespace Com.ZalnoVel.Tests
             using (var store = TestEnv.StartStore())
             {
                 await TestEnv.SignInAndSync(1001);
-                Assert.NotNull(await Result<BookRate>(new BookComment(1, 1001), ThreadPoolUtils.DetailDownload));
+                var rate = await Result<BookRate>(new BookComment(1, 1001), ThreadPoolUtils.DetailDownload);
+                Assert.Equal((1, 1001, 1, 1, 5.0), (rate.RpID, rate.BookId, rate.CommentCount, rate.RateCount, rate.AverageRate));
                 Assert.Null(await Result<BookRate>(new BookComment(1, 9), ThreadPoolUtils.DetailDownload));
                 Assert.Equal((1, 1), await CommentCounts(1, 10));
 
                 Assert.Equal(true, await Result<object>(new BookCommentPost(1, 1001, 0, "10001", "好书", "值得一读", "5"), ThreadPoolUtils.DetailDownload));
                 Assert.Null(await Result<object>(new BookCommentPost(1, 1001, 0, "10001", "空", "", "5"), ThreadPoolUtils.DetailDownload));
                 Assert.Equal((2, 2), await CommentCounts(1, 10));
+                var posted = (await Result<CommentListInBook>(new BookCommentList(1, 1001, 1, 1), ThreadPoolUtils.DetailDownload)).Comments.Single();
+                Assert.Equal(("10001", "青石读者", "好书", "值得一读", 5), (posted.PosterId, posted.PosterName, posted.Title, posted.Content, posted.Rate));
                 Assert.Equal((2, 1), await CommentCounts(2, 1));
             }
         }

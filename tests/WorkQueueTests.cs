@@ -95,7 +95,8 @@ namespace Com.ZalnoVel.Tests
             finally { Open(works); }
         }
 
-        /// <summary>DownloadBook inserts ahead of SyncBook works that were added earlier and are still waiting.</summary>
+        /// <summary>DownloadBook inserts ahead of SyncBook works that were added earlier and are still waiting; the works
+        /// already running are not run again.</summary>
         [Fact]
         public async Task InsertedWorksRunAheadOfAddedOnes()
         {
@@ -114,8 +115,22 @@ namespace Com.ZalnoVel.Tests
                 Open(held);
                 await Ended(new[] { a1, a2, i1, i2 });
                 Assert.Equal(new[] { "i1", "i2" }, log.Snapshot().Where(n => n[0] != 'h').Take(2));
+                Assert.Equal(6, log.Snapshot().Count(n => n[0] == 'h'));
             }
             finally { Open(held); }
+        }
+
+        /// <summary>A SyncChapter batch queued after an earlier one has run out runs too.</summary>
+        [Fact]
+        public async Task ChapterBatchAfterAnEndedOneRuns()
+        {
+            await TestEnv.FreshAsync();
+            var log = new Log();
+            Probe first = new Probe("first", log), second = new Probe("second", log);
+            ThreadPoolUtils.SyncChapter(new Batch(first));
+            await Ended(new[] { first });
+            ThreadPoolUtils.SyncChapter(new Batch(second));
+            await Ended(new[] { second });
         }
 
         /// <summary>Chapter futures: a suspended batch keeps its rest (also across a later Insert) until Resume; a cancelled one never runs.</summary>

@@ -2,9 +2,14 @@ using System.Collections.Generic;
 
 namespace Com.ZalnoVel.Model.Persistent
 {
-    /// <summary>A store category (CategoryGetList); no field is read by the library.</summary>
+    /// <summary>A store category (CategoryGetList).</summary>
     public class Category
     {
+        public int CategoryId { get; set; }
+
+        public string CategoryName { get; set; }
+
+        public int BookCount { get; set; }
     }
 
     /// <summary>A sub-category of a CategoryWithNTopItem.</summary>
@@ -12,14 +17,28 @@ namespace Com.ZalnoVel.Model.Persistent
     {
     }
 
-    /// <summary>A top list (ToplistGetTopList); no field is read by the library.</summary>
+    /// <summary>A top list (ToplistGetTopList).</summary>
     public class Toplist
     {
+        public string ToplistId { get; set; }
+
+        public string ToplistName { get; set; }
+
+        public int BookCount { get; set; }
     }
 
-    /// <summary>A store tip (TipsGetList); no field is read by the library.</summary>
+    /// <summary>A store tip (TipsGetList), pointing at a book.</summary>
     public class Activity
     {
+        public int TipId { get; set; }
+
+        public string Title { get; set; }
+
+        public string Content { get; set; }
+
+        public int RpID { get; set; }
+
+        public int BookId { get; set; }
     }
 
     /// <summary>

@@ -2,14 +2,34 @@ using System.Collections.ObjectModel;
 
 namespace Com.ZalnoVel.Model.Persistent
 {
-    /// <summary>A book's rating (CommentGetBookRateInfo); no field is read by the library.</summary>
+    /// <summary>A book's rating (CommentGetBookRateInfo).</summary>
     public class BookRate
     {
+        public int RpID { get; set; }
+
+        public int BookId { get; set; }
+
+        public int CommentCount { get; set; }
+
+        public int RateCount { get; set; }
+
+        public double AverageRate { get; set; }
     }
 
-    /// <summary>A comment on a book; no field is read by the library.</summary>
+    /// <summary>A comment on a book (CommentGetListByBook).</summary>
     public class Comment
     {
+        public string PosterId { get; set; }
+
+        public string PosterName { get; set; }
+
+        public string Title { get; set; }
+
+        public string Content { get; set; }
+
+        public int Rate { get; set; }
+
+        public string PostTime { get; set; }
     }
 
     /// <summary>

@@ -232,13 +232,13 @@ namespace Com.ZalnoVel.Service.ApiTask
 
             StringBuilder sb = new StringBuilder();
             IDictionary<string, Book> bookMap = new Dictionary<string, Book>();
+            IDictionary<string, Book> localBookMap = new Dictionary<string, Book>();
 
             User user = DBService.CurrentUser();
             if (user != null)
             {
 
                 ICollection<Book> localBooksIds = DBService.UserBooksOnlyDeleted(user.UserId, true);
-                IDictionary<string, Book> localBookMap = new Dictionary<string, Book>();
                 foreach (var b in localBooksIds)
                 {
                     // Keys take the form RpID_BookId, so books with the same id under different
@@ -298,8 +298,8 @@ namespace Com.ZalnoVel.Service.ApiTask
             {
                 string bookIdItem = localBook.RpID + "_" + localBook.BookId;
                 // Any local book that was not queued here and is not reserved is removed from the
-                // shelf; this includes books that are already present locally.
-                if (!bookMap.ContainsKey(bookIdItem) && !localBook.IsReserved)
+                // shelf; a book marked deleted is left for CollateShelf to delete on the store.
+                if (!bookMap.ContainsKey(bookIdItem) && !localBook.IsReserved && !localBookMap.ContainsKey(bookIdItem))
                 {
                     DBService.RemoveUserBook(user.UserId, user.Sdid, localBook.RpID, localBook.BookId);
                 }

@@ -153,6 +153,18 @@ namespace Com.ZalnoVel.Service.ThreadPool
             return futures;
         }
 
+        //移除节点
+        protected void Remove(LinkedListNode<T> node)
+        {
+            // The cursor steps back to the node before, so it never stays on a removed node and
+            // the next NextNode lands on the node that followed the removed one.
+            if (_current == node)
+            {
+                _current = node.Previous;
+            }
+            node.List.Remove(node);
+        }
+
         //当前节点
         protected virtual LinkedListNode<T> CurrentNode
         {

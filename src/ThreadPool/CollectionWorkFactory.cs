@@ -61,7 +61,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                                 {
                                     // A wrapper that is done or cancelled is removed, but a
                                     // suspended one stays so it can be resumed.
-                                    currentNode.List.Remove(currentNode);
+                                    Remove(currentNode);
                                 }
                             }
 

@@ -245,13 +245,6 @@ namespace Com.ZalnoVel.Service.ThreadPool
 
                 //将此书下载任务从管理列表中删除
                 Unregister(book.book.RpID, book.book.BookId);
-
-                // When the last book is removed, the shelf sync ends and a new one can start.
-                if (books.Count <= 0)
-                {
-                    //所有章节下载完成
-                    SetShelfSyncing(false);
-                }
             }
         }
 
@@ -363,6 +356,14 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 {
                     books.Remove(key);
                     futures.Remove(key);
+
+                    // When the last book is removed, with or without a download, the shelf sync
+                    // ends and a new one can start.
+                    if (books.Count <= 0)
+                    {
+                        //所有章节下载完成
+                        SetShelfSyncing(false);
+                    }
                 }
                 catch (Exception e)
                 {

@@ -24,20 +24,12 @@ namespace Com.ZalnoVel.Service.ThreadPool
             T next = null;
             LinkedListNode<T> node = null;
 
-            // The lock covers both removing the finished node and choosing the next job, so two
-            // workers cannot take the same job.
+            // The lock covers both choosing the next job and unlinking it, so two workers cannot
+            // take the same job.
             Lock();
             do
             {
-                node = this.CurrentNode;
                 next = this.Next;
-                if (node != null)
-                {
-                    // The current node is unlinked on every pass, so a cancelled job that was just
-                    // read is removed from the list before the loop reads again.
-                    node.List.Remove(node);
-                }
-
                 if (next == null)
                 {
                     // No job is left; null is returned to the worker.
@@ -50,6 +42,11 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 {
                     next = this.Next;
                 }
+
+                // The job read is unlinked at once: a cancelled one is dropped, and one handed out
+                // is no longer in the list that Insert rebuilds, so it cannot run twice.
+                node = this.CurrentNode;
+                Remove(node);
             }
             while (next.IsCanceled);
             Unlock();

@@ -1,5 +1,6 @@
 // Stand-in for the online book store's file service: writes the chapter packages (the "SNB1" format the
-// SnbDecodeWinRT stand-in reads, see the brief) and tiny PNG covers, all made in memory at start.
+// SnbDecodeWinRT stand-in reads, defined at the top of
+// stubs/SnbDecodeWinRT/SnbPackage.cs) and tiny PNG covers, all made in memory at start.
 using System;
 using System.Collections.Generic;
 using System.IO;
