@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Com.ZalnoVel.Service.ApiTask;
 using Com.ZalnoVel.Service.ThreadPool;
 using Windows.ApplicationModel.Core;
 using Xunit;
@@ -51,6 +52,31 @@ namespace Com.ZalnoVel.Tests
             public Batch(params Work[] works) { items = new Queue<Work>(works); }
             public override bool HasNext { get { lock (items) return items.Count > 0; } }
             public override Work Next { get { lock (items) return items.Dequeue(); } }
+        }
+
+        /// <summary>A batch whose start awaits on another thread before its first item is taken.</summary>
+        class SlowBatch : Batch
+        {
+            public SlowBatch(params Work[] works) : base(works) { }
+            public override async Task<bool> PreExecute()
+            {
+                await Task.Delay(10).ConfigureAwait(false);
+                return await base.PreExecute();
+            }
+        }
+
+        class Throwing : Probe
+        {
+            public Throwing(Log log) : base("x", log) { }
+            public override Task<bool> PreExecute() => throw new InvalidOperationException();
+        }
+
+        class Counted : AbstractWork
+        {
+            public int Runs, Successes, Suspensions;
+            public override void DoExecute() { Runs++; }
+            public override void OnSuccess() { Successes++; }
+            public override void OnSuspended() { Suspensions++; }
         }
 
         static Probe[] Held(string name, int n, Log log) =>
@@ -159,6 +185,82 @@ namespace Com.ZalnoVel.Tests
                 Assert.False(c.Started.Task.IsCompleted);
             }
             finally { Open(fill); }
+        }
+
+        /// <summary>A work whose PreExecute throws still ends and frees its slot; a batch whose start awaits on another
+        /// thread still hands out its items.</summary>
+        [Fact]
+        public async Task FailingOrAwaitingStartsDoNotStallTheQueue()
+        {
+            var log = new Log();
+            Probe failing = new Throwing(log), after = new Probe("after", log), item = new Probe("item", log);
+            new WorkFacotry<Work>(1).Add(new Work[] { failing, after });
+            new CollectionWorkFactory<Work>(1).Add(new Work[] { new SlowBatch(item) });
+            await Ended(new[] { failing, after, item });
+            Assert.Equal(new[] { "after", "item" }, log.Snapshot().OrderBy(n => n));
+        }
+
+        /// <summary>A suspended work that is the last one queued waits, and runs once it is resumed.</summary>
+        [Fact]
+        public async Task SuspendedLastWorkRunsWhenResumed()
+        {
+            var log = new Log();
+            var factory = new WorkFacotry<Work>(1);
+            Probe held = new Probe("h", log, false), last = new Probe("last", log);
+            try
+            {
+                factory.Add(new Work[] { held });
+                await held.Started.Task.WaitAsync(Wait);
+                IFuture future = factory.Add(new Work[] { last }.AsEnumerable()).Single();
+                Assert.True(future.Suspend());
+                held.Gate.SetResult();
+                await Ended(new[] { held });
+                await Task.Delay(200);
+                Assert.False(last.Started.Task.IsCompleted);
+                Assert.True(future.Resume());
+                await Ended(new[] { last });
+            }
+            finally { held.Gate.TrySetResult(); }
+        }
+
+        /// <summary>AbstractWork: a suspended work is reported suspended; resumed, it runs once through PreExecute or
+        /// Execute, with OnSuccess.</summary>
+        [Fact]
+        public async Task AbstractWorkRunsAfterSuspendAndResume()
+        {
+            var first = new Counted();
+            Assert.True(first.Suspend());
+            Assert.False(await first.PreExecute());
+            Assert.Equal(1, first.Suspensions);
+            Assert.True(first.Resume());
+            Assert.True(await first.PreExecute());
+            Assert.Equal((1, 1), (first.Runs, first.Successes));
+            var second = new Counted();
+            Assert.True(second.Suspend() && second.Resume());
+            Assert.True(second.Execute());
+            Assert.Equal((1, 1), (second.Runs, second.Successes));
+        }
+
+        /// <summary>A book's download prepared again replaces its future; a Resume that fails is reported.</summary>
+        [Fact]
+        public async Task PreparedAgainReplacesTheFuture()
+        {
+            await TestEnv.FreshAsync();
+            var first = new SyncBook(9, 99, "10001");
+            var second = new SyncBook(9, 99, "10001");
+            try
+            {
+                StateManager.Instance.OnBookChapterDownloadPrepared(9, 99, new FutureImpl(first));
+                StateManager.Instance.OnBookChapterDownloadPrepared(9, 99, new FutureImpl(second));
+                Assert.True(StateManager.Instance.TrySuspendSyncBook(9, 99));
+                Assert.True(second.IsSuspended && !first.IsSuspended);
+                Assert.True(second.Cancel());
+                Assert.False(StateManager.Instance.TryResumeSyncBook(9, 99));
+            }
+            finally
+            {
+                StateManager.Instance.Unregister(9, 99);
+            }
         }
     }
 }

@@ -38,9 +38,9 @@ namespace Com.ZalnoVel.Service.ThreadPool
         /// <returns>true：任务已暂停；false：任务无法暂停不存在</returns>
         public virtual bool Suspend()
         {
-            // Suspend only moves 64 to 128. A fresh work in state 0 cannot be suspended, because
-            // only Resume ever writes 64.
-            return Interlocked.CompareExchange(ref state, 128, 64) == 64;
+            // Like Cancel, Suspend wins from the idle state 0 or the resumed state 64.
+            return Interlocked.CompareExchange(ref state, 128, 0) == 0 ||
+                Interlocked.CompareExchange(ref state, 128, 64) == 64;
         }
 
         /// <summary>
@@ -89,16 +89,20 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 lock (this)
                 {
 
-                    // This claims the work by moving 0 to 1. The old value decides the branch: 4
-                    // or 8 means cancelled, 32 means suspended, 0 means it is now running.
+                    // This claims the work by moving 0 (or 64, resumed) to 1. The old value decides
+                    // the branch: 4 or 8 means cancelled, 128 means suspended, 0 means it is now running.
                     int action = Interlocked.CompareExchange(ref state, 1, 0);
+                    if (action == 64 && Interlocked.CompareExchange(ref state, 1, 64) == 64)
+                    {
+                        action = 0;
+                    }
                     if (action == 4 || action == 8)
                     {
                         this.OnCanceled();
                     }
                     else
                     {
-                        if (action == 32)
+                        if (action == 128)
                         {
                             this.OnSuspended();
                         }
@@ -118,8 +122,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                                     if (action != 8)
                                     {
                                         this.DoExecute();
-                                        // Success returns true without calling OnSuccess. Only
-                                        // Execute calls OnSuccess.
+                                        this.OnSuccess();
                                         return true;
                                     }
                                 }
@@ -146,7 +149,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         public virtual bool Execute()
         {
             // This runs synchronously under the same lock as PreExecute. A work that is not in
-            // state 0 throws unless it is cancelled (8) or suspended (128).
+            // state 0 or 64 (resumed) throws unless it is cancelled (8) or suspended (128).
             lock (this)
             {
                 if (state == 8)
@@ -157,7 +160,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 {
                     return false;
                 }
-                if (state != 0)
+                if (state != 0 && state != 64)
                 {
                     throw new Exception("同步任务状态与异步任务状态冲突");
                 }

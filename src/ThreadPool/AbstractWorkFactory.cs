@@ -56,14 +56,20 @@ namespace Com.ZalnoVel.Service.ThreadPool
             _dipacher.Stop();
             Lock();
             ICollection<IFuture> futures = new List<IFuture>() ;
-            foreach (U work in tasks)
+            try
             {
-                this._dataCycle.AddLast(work);
-                FutureImpl future = new FutureImpl(work);
-                future.WorkResumed += new WorkEventHandler(future_WorkResumed);
-                futures.Add(future);
+                foreach (U work in tasks)
+                {
+                    this._dataCycle.AddLast(work);
+                    FutureImpl future = new FutureImpl(work);
+                    future.WorkResumed += new WorkEventHandler(future_WorkResumed);
+                    futures.Add(future);
+                }
             }
-            Unlock();
+            finally
+            {
+                Unlock();
+            }
             _dipacher.ReStart();
             _dipacher.Start();
           
@@ -99,55 +105,61 @@ namespace Com.ZalnoVel.Service.ThreadPool
 
             Lock();
             ICollection<IFuture> futures = new List<IFuture>();
-            // This value is read but not used afterwards.
-            LinkedListNode<T> current = this.CurrentNode;
-            LinkedList<T> ts = new LinkedList<T>();
-            foreach (U work in tasks)
+            try
             {
-                ts.AddLast(work);
-                FutureImpl future = new FutureImpl(work);
-                future.WorkResumed += new WorkEventHandler(future_WorkResumed);
-                futures.Add(future);
-            }
-            LinkedListNode<T> node = this._dataCycle.First;
-            while (node != null)
-            {
-                T value = node.Value;
-                // The new works come first. Existing works that are not cancelled follow in their
-                // old order. Cancelled works are dropped here.
-                if ((!value.IsCanceled) && (!ts.Any<T>(delegate(T ele)
+                // This value is read but not used afterwards.
+                LinkedListNode<T> current = this.CurrentNode;
+                LinkedList<T> ts = new LinkedList<T>();
+                foreach (U work in tasks)
                 {
-                    if (value == null)
-                        return false;
-                    return ele.Equals(value);
-                })))
-                {
-                    Work work = node.Value;
-                    if (work.IsSuspended)
-                    {
-                        // A suspended work that is not in the new batch stays queued.
-                        ts.AddLast(node.Value);
-                    }
-                    else
-                    {
-                        ts.AddLast(node.Value);
-                    }
+                    ts.AddLast(work);
+                    FutureImpl future = new FutureImpl(work);
+                    future.WorkResumed += new WorkEventHandler(future_WorkResumed);
+                    futures.Add(future);
                 }
-                LinkedListNode<T> next = node.Next;
-                if (next == node)
+                LinkedListNode<T> node = this._dataCycle.First;
+                while (node != null)
                 {
-                    break;
+                    T value = node.Value;
+                    // The new works come first. Existing works that are not cancelled follow in their
+                    // old order. Cancelled works are dropped here.
+                    if ((!value.IsCanceled) && (!ts.Any<T>(delegate(T ele)
+                    {
+                        if (value == null)
+                            return false;
+                        return ele.Equals(value);
+                    })))
+                    {
+                        Work work = node.Value;
+                        if (work.IsSuspended)
+                        {
+                            // A suspended work that is not in the new batch stays queued.
+                            ts.AddLast(node.Value);
+                        }
+                        else
+                        {
+                            ts.AddLast(node.Value);
+                        }
+                    }
+                    LinkedListNode<T> next = node.Next;
+                    if (next == node)
+                    {
+                        break;
+                    }
+                    node = next;
                 }
-                node = next;
+                this._dataCycle.Clear();
+                foreach (T work2 in ts)
+                {
+                    this._dataCycle.AddLast((T)work2);
+                }
+                // The list has been rebuilt, so the cursor goes back to the start.
+                this._current = null;
             }
-            this._dataCycle.Clear();
-            foreach (T work2 in ts)
+            finally
             {
-                this._dataCycle.AddLast((T)work2);
+                Unlock();
             }
-            // The list has been rebuilt, so the cursor goes back to the start.
-            this._current = null;
-            Unlock();
             _dipacher.ReStart();
             _dipacher.Start();
             return futures;

@@ -19,8 +19,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
         {
             //处理
             Work r = null;
-            // The Mutex is held across the await below. Because a Mutex is owned by a thread, the
-            // release in finally has to happen on the thread that took it.
+            // Because a Mutex is owned by a thread, the release in finally has to happen on the
+            // thread that took it, so the wrapper's start below is waited for on this thread.
             this.Lock();
             try
             {
@@ -113,7 +113,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                         if (!wrapper.IsStarted)
                         {
                             // The wrapper's start runs before its first item is taken.
-                            await wrapper.PreExecute();
+                            wrapper.PreExecute().Wait();
                         }
 
                         //如果wrapper任务不为空，继续尝试获取任务

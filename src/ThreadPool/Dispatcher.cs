@@ -17,6 +17,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
         private AbstractWorkFactory<T> channel;
         private long Count = 3;
         private bool isPaused = false;
+        //用户暂停：结束的任务不重启调度器 (a user's Pause is kept until Start is called)
+        private bool isUserPaused = false;
         private bool isStopped = false;
         public Dispatcher(AbstractWorkFactory<T> channel, int parellelTasks)
         {
@@ -36,6 +38,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         {
             this.channel.Lock();
             this.isPaused = true;
+            this.isUserPaused = true;
             this.channel.Unlock();
         }
 
@@ -72,6 +75,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         public async void Start()
         {
             isPaused = false;
+            isUserPaused = false;
             while (true)
             {
                 Work task = null;
@@ -97,7 +101,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
                     break;
                 }
                 Interlocked.Add(ref Count, -1);
-                task = await this.Channel.Read();
+                // The read is waited for on this thread, which owns the lock and so must unlock it.
+                task = this.Channel.Read().Result;
                 this.channel.Unlock();
                 if (task != null)
                 {
@@ -105,20 +110,27 @@ namespace Com.ZalnoVel.Service.ThreadPool
                     var taskexe = task;
                     Windows.System.Threading.ThreadPool.RunAsync(async (IAsyncAction operation) =>
                     {
-                        // When PreExecute returns false, Execute and PostExecute are skipped, but
-                        // FireEvent still runs and the slot is still released.
-                        bool isContinue = await taskexe.PreExecute();
-                        if (isContinue)
+                        // When PreExecute returns false or throws, Execute and PostExecute are skipped,
+                        // but FireEvent still runs and the slot is still released.
+                        try
                         {
-                            try
+                            bool isContinue = await taskexe.PreExecute();
+                            if (isContinue)
                             {
-                                await taskexe.Execute();
+                                try
+                                {
+                                    await taskexe.Execute();
+                                }
+                                catch (Exception ex)
+                                {
+                                    CrashReportTrace.WriteException(ex);
+                                }
+                                await taskexe.PostExecute();
                             }
-                            catch (Exception ex)
-                            {
-                                CrashReportTrace.WriteException(ex);
-                            }
-                            await taskexe.PostExecute();
+                        }
+                        catch (Exception ex)
+                        {
+                            CrashReportTrace.WriteException(ex);
                         }
 
                         // FireEvent is posted to the UI thread, which can run after the slot is
@@ -127,10 +139,14 @@ namespace Com.ZalnoVel.Service.ThreadPool
                         {
                             taskexe.FireEvent();
                         });
+                        // The slot is released and the flags read under the lock, so a Start that has just
+                        // found no free slot has marked itself paused by now. A dispatcher that is idle,
+                        // not paused by the user and not stopped is restarted, so queued work continues.
+                        this.channel.Lock();
                         Interlocked.Add(ref Count, 1);
-                        // A paused but not stopped dispatcher is restarted when a job finishes, so
-                        // queued work continues.
-                        if (this.IsPaused() && !this.IsStopped())
+                        bool isRestart = this.IsPaused() && !this.isUserPaused && !this.IsStopped();
+                        this.channel.Unlock();
+                        if (isRestart)
                         {
                             this.Start();
                         }

@@ -71,9 +71,9 @@ namespace Com.ZalnoVel.Service.ThreadPool
         private IDictionary<string, IFuture> futures = new Dictionary<string, IFuture>();
 
         /// <summary>
-        /// The lazy creation below takes no lock.
+        /// Made once when the type is initialised, so every thread gets the same instance.
         /// </summary>
-        private static StateManager instance;
+        private static StateManager instance = new StateManager();
 
         private bool isShelfSyncing;
 
@@ -139,18 +139,20 @@ namespace Com.ZalnoVel.Service.ThreadPool
         public void OnBookChapterInfoSyncEnded(int rpId, int bookId, int chapterCount, int localChapterCount, bool isSuccess)
         {
             String key = rpId + "_" + bookId;
-            // This reads and writes the dictionary without taking the lock.
-            if (!books.ContainsKey(key))
+            lock (this)
             {
-                return;
-            }
-            else
-            {
-                WrapperBook wbook = books[key];
-                
-                //刷新章数量
-                wbook.downloadableChapterCount = chapterCount;
-                wbook.localChapterCount = localChapterCount;
+                if (!books.ContainsKey(key))
+                {
+                    return;
+                }
+                else
+                {
+                    WrapperBook wbook = books[key];
+
+                    //刷新章数量
+                    wbook.downloadableChapterCount = chapterCount;
+                    wbook.localChapterCount = localChapterCount;
+                }
             }
 
             WorkEventArgs args = new WorkEventArgs();
@@ -282,8 +284,11 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 Future = future
             };
             args.Result = result;
-            // Dictionary.Add throws if a future is already stored for this book.
-            futures.Add(String.Format("{0}_{1}", rpId, bookId), future);
+            // A download prepared again for the same book replaces the future stored before.
+            lock (this)
+            {
+                futures[String.Format("{0}_{1}", rpId, bookId)] = future;
+            }
 
             UIDispatcher.BeginInvoke(() =>
             {
@@ -396,10 +401,13 @@ namespace Com.ZalnoVel.Service.ThreadPool
         {
             String key = String.Format("{0}_{1}", rpid, bookId);
             bool isSuccess = false;
-            if (futures.ContainsKey(key))
+            lock (this)
             {
-                IFuture future = futures[key];
-                isSuccess = future.Suspend();
+                if (futures.ContainsKey(key))
+                {
+                    IFuture future = futures[key];
+                    isSuccess = future.Suspend();
+                }
             }
             return isSuccess;
         }
@@ -408,16 +416,24 @@ namespace Com.ZalnoVel.Service.ThreadPool
         {
             String key = String.Format("{0}_{1}", rpid, bookId);
             bool isSuccess = false;
-            if (futures.ContainsKey(key))
+            IFuture future;
+            // The future is taken under the lock and resumed outside it, since a resume takes the
+            // work queue's lock, whose holder may be waiting for this one.
+            lock (this)
             {
-                IFuture future = futures[key];
-                // A future that is not suspended is left alone, and the method still returns true.
+                futures.TryGetValue(key, out future);
+            }
+            if (future != null)
+            {
+                // A future that is not suspended is left alone, and the method returns true.
                 if (future.IsSuspended())
                 {
                     isSuccess = future.Resume();
                 }
-                // This returns true whenever a future exists, even if Resume failed.
-                isSuccess = true;
+                else
+                {
+                    isSuccess = true;
+                }
             }
             return isSuccess;
         }

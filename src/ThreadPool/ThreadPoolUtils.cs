@@ -372,9 +372,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 return;
             }
 
-            // Shelf download jobs go into the shelf queue, not shelfDownload, so they compete with
-            // ShelfWork for its three slots.
-            shelf.Insert(tasks);
+            shelfDownload.Insert(tasks);
         }
 
         public static void ShelfDownloadWork(params Work[] tasks)
@@ -384,7 +382,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 return;
             }
 
-            shelf.Insert(tasks.AsEnumerable());
+            shelfDownload.Insert(tasks.AsEnumerable());
         }
 
         public static void MergeShelfWork(ICollection<Work> tasks)

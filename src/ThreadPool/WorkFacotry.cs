@@ -27,29 +27,35 @@ namespace Com.ZalnoVel.Service.ThreadPool
             // The lock covers both choosing the next job and unlinking it, so two workers cannot
             // take the same job.
             Lock();
-            do
+            try
             {
-                next = this.Next;
-                if (next == null)
-                {
-                    // No job is left; null is returned to the worker.
-                    break;
-                }
-
-                // Suspended jobs are stepped over without being removed, so they stay queued for
-                // later.
-                while (next.IsSuspended)
+                do
                 {
                     next = this.Next;
-                }
 
-                // The job read is unlinked at once: a cancelled one is dropped, and one handed out
-                // is no longer in the list that Insert rebuilds, so it cannot run twice.
-                node = this.CurrentNode;
-                Remove(node);
+                    // Suspended jobs are stepped over without being removed, so they stay queued for
+                    // later.
+                    while (next != null && next.IsSuspended)
+                    {
+                        next = this.Next;
+                    }
+                    if (next == null)
+                    {
+                        // No job is left, or only suspended ones; null is returned to the worker.
+                        break;
+                    }
+
+                    // The job read is unlinked at once: a cancelled one is dropped, and one handed out
+                    // is no longer in the list that Insert rebuilds, so it cannot run twice.
+                    node = this.CurrentNode;
+                    Remove(node);
+                }
+                while (next.IsCanceled);
             }
-            while (next.IsCanceled);
-            Unlock();
+            finally
+            {
+                Unlock();
+            }
 
             return next;
         }
