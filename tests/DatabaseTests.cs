@@ -171,7 +171,7 @@ namespace Com.ZalnoVel.Tests
             Assert.Throws<Exception>(() => DBService.GetUserByUserID("dup"));
         }
 
-        /// <summary>A batch whose third insert breaks a unique index leaves none of its rows; the next batch commits.</summary>
+        /// <summary>A batch whose third insert breaks a unique index reports false and leaves none of its rows; the next batch commits.</summary>
         [Fact]
         public async Task BatchAddRollsBackWhenAnInsertFails()
         {
@@ -182,12 +182,63 @@ namespace Com.ZalnoVel.Tests
                 Assert.True(stmt.Execute());
             }
             Chapter Ch(int id) => new Chapter { RpID = 1, BookId = 1001, ChapterID = id };
-            DBUtils.BatchAdd(new List<Chapter> { Ch(11), Ch(12), Ch(11) });
+            Assert.False(DBUtils.BatchAdd(new List<Chapter> { Ch(11), Ch(12), Ch(11) }));
             Assert.Equal(0, DBUtils.Count<Chapter>());
 
-            DBUtils.BatchAdd(new List<Chapter> { Ch(13) });
+            Assert.True(DBUtils.BatchAdd(new List<Chapter> { Ch(13) }));
             await Reopen(dir);
             Assert.Equal(13, Assert.Single(DBService.BookChapters(1, 1001)).ChapterID);
+        }
+
+        /// <summary>A date query parameter is bound in the stored format.</summary>
+        [Fact]
+        public async Task DateParameterMatchesTheStoredDate()
+        {
+            await TestEnv.FreshAsync();
+            var time = new DateTime(2024, 5, 6, 7, 8, 9);
+            DBUtils.Add(new UserBook { UserId = "u1", LastReadTime = time });
+            Assert.Equal("u1", Assert.Single(DBUtils.Fetch<UserBook>(" d_last_read_time = ?", new List<object> { time })).UserId);
+        }
+
+        /// <summary>A paid chapter already stored gets one UserChapter under the synced book's ids, however often it syncs.</summary>
+        [Fact]
+        public async Task StoredChapterGetsItsUserChapterOnce()
+        {
+            await TestEnv.FreshAsync();
+            DBUtils.Add(new Chapter { RpID = 1, BookId = 1001, ChapterID = 12 });
+            for (int sync = 0; sync < 2; sync++)
+            {
+                DBService.UpdateBookChapters("S1", 1, 1001, new List<Chapter> { new Chapter { ChapterID = 12 } });
+            }
+            Assert.Equal(12, Assert.Single(DBService.BookUserChapters("S1", 1, 1001)).ChapterID);
+        }
+
+        /// <summary>With reserved, RemoveUserBooks takes the user's reserved and other books.</summary>
+        [Fact]
+        public async Task RemoveUserBooksWithReservedRemovesAll()
+        {
+            await TestEnv.FreshAsync();
+            ApiPoolData.Instance.UserID = "u1";
+            var reserved = NewBook(1001, "青石镇的春天");
+            reserved.IsReserved = true;
+            DBService.UpdateUserBooks("u1", new List<Book> { reserved, NewBook(1002, "星河远航记") });
+            DBService.RemoveUserBooks("u1", true);
+            Assert.Empty(DBService.UserUBooks("u1"));
+        }
+
+        /// <summary>A read book whose shelf link is flagged deleted is not among the latest read.</summary>
+        [Fact]
+        public async Task LatestReadBooksSkipDeletedLinks()
+        {
+            await TestEnv.FreshAsync();
+            ApiPoolData.Instance.UserID = "u1";
+            DBService.UpdateUserBooks("u1", new List<Book> { NewBook(1001, "青石镇的春天"), NewBook(1002, "星河远航记") });
+            DBService.SaveBookReadPropress("u1", "S1", 1, 1001, 11, 0, 0);
+            DBService.SaveBookReadPropress("u1", "S1", 1, 1002, 21, 0, 0);
+            UserBook ub = DBService.UserUBook("u1", 1, 1002);
+            ub.IsDeleted = true;
+            DBUtils.Update(ub);
+            Assert.Equal("青石镇的春天", Assert.Single(DBService.LatestReadBooks("u1")).BookName);
         }
 
         /// <summary>Status 1 is kept only when the chapter's SNB file exists; otherwise a stored 1 drops to 0.</summary>
@@ -208,7 +259,7 @@ namespace Com.ZalnoVel.Tests
             Assert.Equal(12, Assert.Single(DBService.DownloadedBookChapters(1, 1001)).ChapterID);
         }
 
-        /// <summary>Unread count: zero takes the whole count, else adds the growth; no UserBook throws. Readable counts follow the download.</summary>
+        /// <summary>Unread count: zero on a book never read takes the whole count, else adds the growth; no UserBook throws. Readable counts follow the download.</summary>
         [Fact]
         public async Task UserBookChapterCountsFollowChaptersAndDownloads()
         {

@@ -161,7 +161,7 @@ namespace Com.ZalnoVel.Service.Database
         {
             // SQLite "limit ?,?" takes offset then count, so from = 3 and count = 3 returns the
             // 4th to 6th most recently read rows.
-            string condition = " s_user_id = ? order by d_last_read_time desc limit ?,?";
+            string condition = " s_user_id = ? AND b_is_deleted = 0 order by d_last_read_time desc limit ?,?";
             IList<object> parms = new List<object>();
             parms.Add(userId);
             parms.Add(from);
@@ -358,11 +358,11 @@ namespace Com.ZalnoVel.Service.Database
         {
             IList<object> parms = new List<object>();
             parms.Add(userId);
-            // The boolean is bound for b_reserved, so true deletes only the user's links to
-            // reserved books and false only the others, not both.
+            // Links to books that are not reserved always go; true deletes the links to reserved
+            // books as well.
             parms.Add(withReserved);
             // UserBook is named by table in the subquery because the outer delete has no alias.
-            var condition = " s_user_id = ? and exists(select id from Book b where b.i_rpid = UserBook.i_rpid and b.i_bookid = UserBook.i_bookid and b_reserved = ?)";
+            var condition = " s_user_id = ? and exists(select id from Book b where b.i_rpid = UserBook.i_rpid and b.i_bookid = UserBook.i_bookid and (b_reserved = 0 or b_reserved = ?))";
             DBUtils.Delete<UserBook>(condition, parms);
         }
 
@@ -727,11 +727,8 @@ namespace Com.ZalnoVel.Service.Database
                     {
                         userChapter = new UserChapter();
                         userChapter.IsOrdered = item.IsOrdered;
-                        // For chapters already stored the incoming object never had RpID and
-                        // BookId set, so these may be the server's values rather than rpId and
-                        // bookId.
-                        userChapter.BookId = item.BookId;
-                        userChapter.RpID = item.RpID;
+                        userChapter.BookId = bookId;
+                        userChapter.RpID = rpId;
                         userChapter.Sdid = sdid;
                         userChapter.ChapterID = item.ChapterID;
                         //添加新章节
@@ -1098,8 +1095,9 @@ namespace Com.ZalnoVel.Service.Database
             if (ub == null)
             {
                 // Opening a book that is not on the shelf, for example from search, creates its
-                // UserBook here; IsReaded is left at its default on this path.
+                // UserBook here.
                 ub = new UserBook();
+                ub.IsReaded = true;
                 ub.UserId = userId;
                 ub.RpID = rpId;
                 ub.BookId = bookId;
@@ -1263,9 +1261,9 @@ namespace Com.ZalnoVel.Service.Database
                 DBUtils.Update(userbook);
                 
                 UpdateUserBookChapterInfo(userId, item.RpID, item.BookId, chapters.Count);
-                // Stops at the first book whose chapter list was empty, leaving later reserved
-                // books without chapters; the book just handled has already had its counts set.
-                if (!status) return;
+                // A book whose chapter list was empty does not stop the loop; later reserved books
+                // still get their chapters and counts.
+                if (!status) continue;
             }
         }
 
@@ -1319,9 +1317,10 @@ namespace Com.ZalnoVel.Service.Database
             UserBook ub = UserUBook(userId, rpId, bookId);
             if (ub != null)
             {
-                // Zero is treated as never set, so the whole chapter count is used; otherwise only
-                // the growth is added, e.g. 5 unread with 30 to 33 chapters gives 8.
-                if (ub.UnreadChapterCount == 0)
+                // Zero on a book never read is taken as never set, so the whole chapter count is
+                // used; otherwise only the growth is added, e.g. 5 unread with 30 to 33 chapters
+                // gives 8, and 0 unread gives 3.
+                if (ub.UnreadChapterCount == 0 && !ub.IsReaded)
                 {
                     ub.UnreadChapterCount = chapterCount;
                 }

@@ -74,9 +74,9 @@ namespace Com.ZalnoVel.Service.Database
             return Add<T>(entity, "biz");
         }
 
-        internal static void BatchAdd<T>(ICollection<T> entities) where T : ModelBase
+        internal static bool BatchAdd<T>(ICollection<T> entities) where T : ModelBase
         {
-            BatchAdd<T>(entities, "biz");
+            return BatchAdd<T>(entities, "biz");
         }
 
         internal static int Add<T>(T entity, string dbId) where T : ModelBase
@@ -84,17 +84,17 @@ namespace Com.ZalnoVel.Service.Database
             return IdToDB[dbId].Add(entity);
         }
 
-        internal static void BatchAdd<T>(ICollection<T> entities, string dbId) where T : ModelBase
+        internal static bool BatchAdd<T>(ICollection<T> entities, string dbId) where T : ModelBase
         {
-            // An empty or null collection returns before the dictionary lookup, so it never
+            // An empty or null collection returns true before the dictionary lookup, so it never
             // reaches the database and never fails on an unknown dbId.
             if (entities == null || entities.Count == 0)
             {
-                return;
+                return true;
             }
             // Copies the items into a new List of ModelBase, because the Database batch calls work
             // on the base type rather than on T.
-            IdToDB[dbId].BatchAdd(entities.Cast<ModelBase>().ToList());
+            return IdToDB[dbId].BatchAdd(entities.Cast<ModelBase>().ToList());
         }
 
         internal static bool Update<T>(T entity) where T : ModelBase

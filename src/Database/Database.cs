@@ -382,9 +382,9 @@ namespace Com.ZalnoVel.Service.Database
 
 		/// <summary>
 		/// All entities must share the first one's runtime type, since one table and one SQL string
-		/// are used. An empty collection throws at ElementAt(0).
+		/// are used. An empty collection throws at ElementAt(0). Returns false after rolling back.
 		/// </summary>
-		public void BatchAdd(ICollection<ModelBase> entities)
+		public bool BatchAdd(ICollection<ModelBase> entities)
 		{
             Table table = _TypeToTable[entities.ElementAt<ModelBase>(0).GetType()];
             //1.build insert sql
@@ -409,6 +409,7 @@ namespace Com.ZalnoVel.Service.Database
             {
                 _dbEngine.Rollback();
             }
+            return success;
         }
 
 		//Select
@@ -651,9 +652,9 @@ namespace Com.ZalnoVel.Service.Database
         }
 
         /// <summary>
-        /// Each value's runtime type picks the bind call. A DateTime value would fail its string
-        /// cast, so dates must be passed preformatted as strings. Values of other types are
-        /// silently left unbound, and a null element throws.
+        /// Each value's runtime type picks the bind call; a DateTime is bound as text in the
+        /// column's format. Values of other types are silently left unbound, and a null element
+        /// throws.
         /// </summary>
         private void BindParam(Statement stmt,IList<object> parameters)
         {
@@ -678,7 +679,7 @@ namespace Com.ZalnoVel.Service.Database
                     }
                     else if (clrType.Equals(SqlType.DATE_TIME))
                     {
-                        stmt.BindParamText(index, (string)val);
+                        stmt.BindParamText(index, DateTimeUtils.ToBBString((DateTime)val));
                     }
                     else if (clrType.Equals(SqlType.BOOLEAN))
                     {
