@@ -60,7 +60,7 @@ namespace Com.ZalnoVel.Service
                     book.Notify("UnReadChapterCount");
                     book.Notify("NewChapterCount");
                 }
-                if (book.BookState == BookState.HasNewChapter)
+                else
                 {
                     book.Notify("DownloadPercent");
                 }
@@ -226,8 +226,8 @@ namespace Com.ZalnoVel.Service
                 var task = new SyncShelf();
                 task.CoverDownloaded += new WorkEventHandler(CoverDownloaded_Ended);
                 task.NeedSyncChapterInfo = needsyncChapterInfo;
-                ThreadPoolUtils.ShelfWork(task);
                 IsSyncShelfing = true;
+                ThreadPoolUtils.ShelfWork(task);
                 return true;
             }
 

@@ -20,6 +20,7 @@ namespace Com.ZalnoVel.Tests
     public class ShelfSyncTests
     {
         private const string Default = "__Zalnovel_Default__";
+        private const string Unreachable = "http://127.0.0.1:1";
 
         private static Task<WorkEventArgs> Common(Work work) => TestEnv.Run(work, w => ThreadPoolUtils.Common(w));
 
@@ -106,8 +107,8 @@ namespace Com.ZalnoVel.Tests
             }
         }
 
-        // Add to shelf, then merge: the default user's own books go to the signed-in user's store shelf and leave the
-        // default user, who keeps the reserved book.
+        // Add to shelf, then merge: with the store unreachable the merge fails and the default user keeps his books; once
+        // it is back they go to the signed-in user's store shelf and leave the default user, who keeps the reserved book.
         [Fact]
         public async Task AddShelfAndMergeDefaultUsersBooks()
         {
@@ -122,11 +123,39 @@ namespace Com.ZalnoVel.Tests
                 Assert.True(((ShelfResult)added.Result).Succeed);
                 Assert.Equal(new[] { "1_1001" }, await ServerShelf());
 
+                string url = ApiPool.Instance.ServerUrl;
+                ApiPool.Instance.ServerUrl = Unreachable;
+                var merge = await Common(new MergeShelf("SD0000010002"));
+                ApiPool.Instance.ServerUrl = url;
+                Assert.Equal(1002, Assert.Single(DBService.UserBooks(Default, false)).BookId);
+                Assert.Equal(WorkStatus.FAILURE, merge.Status);
+
                 Assert.Equal(WorkStatus.SUCCESS, (await Common(new MergeShelf("SD0000010002"))).Status);
                 await Until(async () => (await ServerShelf()).Contains("1_1002"));
                 Assert.Empty(DBService.UserBooks(Default, false));
                 Assert.Equal((9, 1), DBService.UserBooks(Default).Select(b => (b.RpID, b.BookId)).Single());
             }
+        }
+
+        // With the store unreachable, a shelf sync ends (the next one is accepted) and keeps the books; a cover that
+        // cannot be downloaded is neither recorded nor reported.
+        [Fact]
+        public async Task StoreUnreachableEndsSyncAndRecordsNoCover()
+        {
+            await TestEnv.FreshAsync();
+            DBService.UpdateCurrentUser(new User { UserId = Default, IsFirstLogin = true });
+            await Common(new DefaultUserLogin());
+            DBService.UpdateUserBook(Default, new Book { RpID = 1, BookId = 1002, Name = "星河远航记" });
+            ApiPool.Instance.ServerUrl = Unreachable;
+            await SyncShelf();
+            await SyncShelf();
+            Assert.Contains(BookShelfService.Instance.UserBooks, b => b.BookId == 1002);
+
+            var book = new Book { RpID = 1, BookId = 1002, CoverImageURL = Unreachable + "/covers/1_1002.png" };
+            var cover = await TestEnv.Run(new DownloadCover(book), w => ThreadPoolUtils.Cover(w));
+            Assert.Equal(WorkStatus.FAILURE, cover.Status);
+            Assert.Null(cover.Result);
+            Assert.True(string.IsNullOrEmpty(DBService.FetchBookByBizPK(1, 1002).CoverImageLocalURL));
         }
 
         // A book already on the local shelf is refused with its text, without asking the store.

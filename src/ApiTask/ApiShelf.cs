@@ -190,18 +190,27 @@ namespace Com.ZalnoVel.Service.ApiTask
             //1.获取之前所有下载的本列
             var books = DBService.UserBooks("__Zalnovel_Default__", false).ToList();
             List<Work> list_works = new List<Work>();
+            List<Task<bool>> added = new List<Task<bool>>();
             foreach (var book in books)
             {
                 // Each default-user book is re-added through AddShelf, which skips books the
-                // signed-in user already has.
+                // signed-in user already has; a skipped book counts as merged.
                 AddShelf addShelf = new AddShelf(SDID, book.RpID, book.BookId);
+                var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                addShelf.Ended += (s, e) => ended.TrySetResult((e.Result as ShelfResult)?.Succeed == true || DBService.UserUBook(ApiPoolData.Instance.UserID, book.RpID, book.BookId) != null);
+                added.Add(ended.Task);
                 list_works.Add(addShelf);
             }
 
             ThreadPoolUtils.MergeShelfWork(list_works);
-            //通知，把某一批次ID的书籍，合并到当前UserID的名下，并且删除某一批次ID的记录；
-            DBService.RemoveUserBooks("__Zalnovel_Default__", false);
-            this.Args.Status = WorkStatus.SUCCESS;
+            // The default user's books are removed only after every add has succeeded; otherwise
+            // they stay for the next merge and the merge fails.
+            if ((await Task.WhenAll(added)).All(ok => ok))
+            {
+                //通知，把某一批次ID的书籍，合并到当前UserID的名下，并且删除某一批次ID的记录；
+                DBService.RemoveUserBooks("__Zalnovel_Default__", false);
+                this.Args.Status = WorkStatus.SUCCESS;
+            }
         }
     }
 

@@ -83,7 +83,11 @@ namespace Com.ZalnoVel.Service.ApiTask
                 // the reply could not be used and the method returns -1.
                 var rep = await GetDecompressData(raw, true);
                 if (string.IsNullOrEmpty(rep))
+                {
+                    if (!Independence)
+                        StateManager.Instance.Unregister(RpId, BookId);
                     return -1;
+                }
                 downloadInfo = JsonUtils.ToArray<ChapterDownloadInfo>(rep, "downloadchapterinfo");
             }
 

@@ -49,18 +49,20 @@ namespace Com.ZalnoVel.Service.ApiTask
 
             string localName = CommonUtil.GenCoverFileName(this.Owner.RpID, this.Owner.BookId);
             var ret = await ApiPool.Instance.DownloadRemoteFile(Owner.CoverImageURL, GlobleData.CoverStorageFolder, localName);
-            // The cover path is written to the database whatever the download returned.
-            DBService.UpdateBookCover(Owner.RpID, Owner.BookId, localName);
+            // The cover path is written to the database only when the download succeeded.
+            if (ret)
+            {
+                DBService.UpdateBookCover(Owner.RpID, Owner.BookId, localName);
             
                 var coverResult = new CoverDownloadEndResult();
                 coverResult.RpID = Owner.RpID;
                 coverResult.BookId = Owner.BookId;
                 coverResult.CoverLocalPath = localName;
-                // Listeners of Ended read this result; if Execute fails before this point, Result
+                // Listeners of Ended read this result; if the download or Execute fails, Result
                 // is still null as set in ConstructArgs.
                 Args.Result = coverResult;
                 Args.Status = WorkStatus.SUCCESS;
-    
+            }
         }
     }
 

@@ -106,8 +106,10 @@ namespace Com.ZalnoVel.Service.ApiTask
                 HttpRes res = await ApiPool.Instance.BookGetBasicInfoList(rps);
                 if (!res.IsOk)
                 {
-                    // A failed batch returns without storing anything or clearing the syncing
-                    // flag.
+                    // A failed batch ends the sync as a failed shelf request does: listeners get
+                    // the locally stored books and the flag is cleared.
+                    StateManager.Instance.OnBookInfoSyncEnded(DBService.UserBooks(ApiPoolData.Instance.UserID, true).ToList());
+                    StateManager.Instance.SetShelfSyncing(false);
                     return;
                 }
                 var bss = res.ToArray<Book>("data.entry");
@@ -126,7 +128,10 @@ namespace Com.ZalnoVel.Service.ApiTask
                 {
                     continue;
                 }
-                book.CoverImageLocalURL = CommonUtil.GenCoverFileName(book.RpID, book.BookId);
+                // The local cover path is recorded only for a cover already on disk; DownloadCover
+                // records it once the download succeeds.
+                if (await CommonUtil.FileExists(GlobleData.CoverStorageFolder, CommonUtil.GenCoverFileName(book.RpID, book.BookId)))
+                    book.CoverImageLocalURL = CommonUtil.GenCoverFileName(book.RpID, book.BookId);
                 recentBooks.Add(book);
             }
 

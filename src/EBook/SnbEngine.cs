@@ -85,7 +85,10 @@ namespace Com.ZalnoVel.Service.EBook
                 try
                 {
                     // Parse the package
-                    packageStream.GetInputStreamAt(0).AsStreamForRead().CopyTo(memoryStream);
+                    using (Stream input = packageStream.GetInputStreamAt(0).AsStreamForRead())
+                    {
+                        input.CopyTo(memoryStream);
+                    }
                     memoryStream.Position = 0;
 
                     BinaryReader reader = new BinaryReader(memoryStream);                    
