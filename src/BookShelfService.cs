@@ -440,8 +440,6 @@ namespace Com.ZalnoVel.Service
         /// </summary>
         public async System.Threading.Tasks.Task ReloadDB(bool clear = false)
         {
-            DateTime loadingTime = DateTime.Now;
-
             ICollection<BookExt> books = DBService.UserBooksExt(ApiPoolData.Instance.UserID, true);
 
             if (clear)
@@ -511,7 +509,6 @@ namespace Com.ZalnoVel.Service
         /// </summary>
         public void RefreshRecentRead(bool toCache)
         {
-            var now = DateTime.Now;
             var books = this.UserBookDict.Values.OrderByDescending(b => b.LastOperateTime).Take(MAX_LAST_OPERATE_COUNT);
 
             if (toCache)

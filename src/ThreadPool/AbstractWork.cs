@@ -91,35 +91,35 @@ namespace Com.ZalnoVel.Service.ThreadPool
 
                     // This claims the work by moving 0 (or 64, resumed) to 1. The old value decides
                     // the branch: 4 or 8 means cancelled, 128 means suspended, 0 means it is now running.
-                    int action = Interlocked.CompareExchange(ref state, 1, 0);
-                    if (action == 64 && Interlocked.CompareExchange(ref state, 1, 64) == 64)
+                    int oldState = Interlocked.CompareExchange(ref state, 1, 0);
+                    if (oldState == 64 && Interlocked.CompareExchange(ref state, 1, 64) == 64)
                     {
-                        action = 0;
+                        oldState = 0;
                     }
-                    if (action == 4 || action == 8)
+                    if (oldState == 4 || oldState == 8)
                     {
                         this.OnCanceled();
                     }
                     else
                     {
-                        if (action == 128)
+                        if (oldState == 128)
                         {
                             this.OnSuspended();
                         }
-                        else if (action == 0)
+                        else if (oldState == 0)
                         {
                             // After the claim above, state is 1, so this compare against 0 leaves
                             // state at 1 and returns 1.
-                            action = Interlocked.CompareExchange(ref state, 3, 0);
+                            oldState = Interlocked.CompareExchange(ref state, 3, 0);
                             this.OnStart1();
                             try
                             {
-                                if (action != 8)
+                                if (oldState != 8)
                                 {
                                     // This only sets 3 if the state is still 2.
-                                    action = Interlocked.CompareExchange(ref state, 3, 2);
+                                    oldState = Interlocked.CompareExchange(ref state, 3, 2);
                                     this.OnStart2();
-                                    if (action != 8)
+                                    if (oldState != 8)
                                     {
                                         this.DoExecute();
                                         this.OnSuccess();

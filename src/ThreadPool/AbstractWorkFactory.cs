@@ -13,7 +13,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
     public abstract class AbstractWorkFactory<T> where T : Work
     {
         //调度器
-        private Dispatcher<T> _dipacher;
+        private Dispatcher<T> _dispatcher;
 
         //互斥锁
         private Mutex _g_lock = new Mutex();
@@ -25,7 +25,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         //构造函数
         public AbstractWorkFactory(int parellelTasks)
         {
-            _dipacher = new Dispatcher<T>(this, parellelTasks);
+            _dispatcher = new Dispatcher<T>(this, parellelTasks);
             _dataCycle = new LinkedList<T>();
             _current = null;
         }
@@ -53,7 +53,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         {
             // The dispatcher is stopped before the list is locked, so NextNode does not move the
             // cursor while the list changes.
-            _dipacher.Stop();
+            _dispatcher.Stop();
             Lock();
             ICollection<IFuture> futures = new List<IFuture>() ;
             try
@@ -70,8 +70,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
             {
                 Unlock();
             }
-            _dipacher.ReStart();
-            _dipacher.Start();
+            _dispatcher.ReStart();
+            _dispatcher.Start();
           
             return futures;
         }
@@ -79,7 +79,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         void future_WorkResumed(object sender, WorkEventArgs args)
         {
 
-            _dipacher.Stop();
+            _dispatcher.Stop();
             Lock();
             Work work = args.Result as Work;
             if (work != null)
@@ -94,21 +94,19 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 }
             }
             Unlock();
-            _dipacher.ReStart();
-            _dipacher.Start();
+            _dispatcher.ReStart();
+            _dispatcher.Start();
         }
 
         //插入任务
         public ICollection<IFuture> Insert<U>(IEnumerable<U> tasks) where U : T
         {
-            _dipacher.Stop();
+            _dispatcher.Stop();
 
             Lock();
             ICollection<IFuture> futures = new List<IFuture>();
             try
             {
-                // This value is read but not used afterwards.
-                LinkedListNode<T> current = this.CurrentNode;
                 LinkedList<T> ts = new LinkedList<T>();
                 foreach (U work in tasks)
                 {
@@ -130,16 +128,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
                         return ele.Equals(value);
                     })))
                     {
-                        Work work = node.Value;
-                        if (work.IsSuspended)
-                        {
-                            // A suspended work that is not in the new batch stays queued.
-                            ts.AddLast(node.Value);
-                        }
-                        else
-                        {
-                            ts.AddLast(node.Value);
-                        }
+                        // A suspended work that is not in the new batch stays queued too.
+                        ts.AddLast(node.Value);
                     }
                     LinkedListNode<T> next = node.Next;
                     if (next == node)
@@ -149,9 +139,9 @@ namespace Com.ZalnoVel.Service.ThreadPool
                     node = next;
                 }
                 this._dataCycle.Clear();
-                foreach (T work2 in ts)
+                foreach (T work in ts)
                 {
-                    this._dataCycle.AddLast((T)work2);
+                    this._dataCycle.AddLast(work);
                 }
                 // The list has been rebuilt, so the cursor goes back to the start.
                 this._current = null;
@@ -160,8 +150,8 @@ namespace Com.ZalnoVel.Service.ThreadPool
             {
                 Unlock();
             }
-            _dipacher.ReStart();
-            _dipacher.Start();
+            _dispatcher.ReStart();
+            _dispatcher.Start();
             return futures;
         }
 
@@ -208,12 +198,12 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 {
                     // While the dispatcher is stopped the cursor does not move, and null or the
                     // same node is returned.
-                    if (!_dipacher.IsStopped())
+                    if (!_dispatcher.IsStopped())
                     {
                         _current = _dataCycle.First;
                     }
                 }
-                else if (!_dipacher.IsStopped())
+                else if (!_dispatcher.IsStopped())
                 {
                     // At the tail Next is null, so one call returns null and the call after that
                     // starts again from the first node.

@@ -18,14 +18,14 @@ namespace Com.ZalnoVel.Service.ThreadPool
         public async override Task<T> Read()
         {
             //处理
-            Work r = null;
+            Work result = null;
             // Because a Mutex is owned by a thread, the release in finally has to happen on the
             // thread that took it, so the wrapper's start below is waited for on this thread.
             this.Lock();
             try
             {
                 bool isWork = false;
-                LinkedListNode<T> work = null;
+                LinkedListNode<T> node = null;
                 while (true)
                 {
                     var currentNode = CurrentNode;
@@ -40,17 +40,17 @@ namespace Com.ZalnoVel.Service.ThreadPool
                         if (this.HasNext)
                         {
                             isWork = true;
-                            work = this.NextNode;
+                            node = this.NextNode;
 
                             //如果下个任务为空，且当前类任务工厂已添加到数据串，且任务未取消或者阻塞，且工厂任务队列有下个任务
                             //PS:这种机制是防止任务同时执行可能出现的问题，特别是数据唯一性的问题
-                            if (work == null && currentWorkWrapper != null && currentWorkWrapper.IsStarted
+                            if (node == null && currentWorkWrapper != null && currentWorkWrapper.IsStarted
                                 && !currentWorkWrapper.HasNext && this.HasNext)
                             {
                                 // When NextNode passes the tail, the cursor is reset and the first
                                 // node is taken again.
                                 this.Reset();
-                                work = this.NextNode;
+                                node = this.NextNode;
                             }
 
                             //当前任务不为空时，如果当前需要自任务已经结束或者被取消了，从数据循环中移除
@@ -66,25 +66,23 @@ namespace Com.ZalnoVel.Service.ThreadPool
                             }
 
                             //如果还是拿不到新的任务，且工厂任务队列中还有任务，继续尝试获取任务直到获取到未暂停与未取消任务
-                            while (work != null)
+                            while (node != null)
                             {
-                                Work task = work.Value;
-                                if (task.IsSuspended)
+                                if (node.Value.IsSuspended)
                                 {
                                     // Suspended works are skipped, while cancelled ones are
                                     // removed from the list as they are passed.
-                                    work = this.NextNode;
+                                    node = this.NextNode;
                                 }
                                 else
                                 {
-                                    T curTask = work.Value;
-                                    if (!curTask.IsCanceled)
+                                    if (!node.Value.IsCanceled)
                                     {
                                         break;
                                     }
                                     LinkedListNode<T> next = this.NextNode;
-                                    work.List.Remove(work);
-                                    work = next;
+                                    node.List.Remove(node);
+                                    node = next;
                                 }
                             }
                         }
@@ -95,19 +93,19 @@ namespace Com.ZalnoVel.Service.ThreadPool
                         if (!currentWorkWrapper.IsStarted)
                         {
                             isWork = true;
-                            work = currentNode;
+                            node = currentNode;
                         }
                         else
                         {
                             //当前工厂任务队列中获取任务
-                            r = currentWorkWrapper.Next;
+                            result = currentWorkWrapper.Next;
                         }
                     }
 
                     //拿到了一个新的任务 
-                    if (isWork && work != null)
+                    if (isWork && node != null)
                     {
-                        CollectionWorkWrapper wrapper = work.Value as CollectionWorkWrapper;
+                        CollectionWorkWrapper wrapper = node.Value as CollectionWorkWrapper;
 
                         //如果任务没有启动，同步先去执行异步任务，转回异步线程
                         if (!wrapper.IsStarted)
@@ -119,7 +117,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                         //如果wrapper任务不为空，继续尝试获取任务
                         if (wrapper.HasNext)
                         {
-                            r = wrapper.Next;
+                            result = wrapper.Next;
                         }
                         else
                         {
@@ -140,7 +138,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 this.Unlock();
             }
             // The result is null when no work is available.
-            return (T)r;
+            return (T)result;
         }
     }
 }

@@ -107,25 +107,24 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 if (task != null)
                 {
                     #region Executer
-                    var taskexe = task;
                     Windows.System.Threading.ThreadPool.RunAsync(async (IAsyncAction operation) =>
                     {
                         // When PreExecute returns false or throws, Execute and PostExecute are skipped,
                         // but FireEvent still runs and the slot is still released.
                         try
                         {
-                            bool isContinue = await taskexe.PreExecute();
+                            bool isContinue = await task.PreExecute();
                             if (isContinue)
                             {
                                 try
                                 {
-                                    await taskexe.Execute();
+                                    await task.Execute();
                                 }
                                 catch (Exception ex)
                                 {
                                     CrashReportTrace.WriteException(ex);
                                 }
-                                await taskexe.PostExecute();
+                                await task.PostExecute();
                             }
                         }
                         catch (Exception ex)
@@ -137,7 +136,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                         // released and the next job has started.
                         UIDispatcher.BeginInvoke(() =>
                         {
-                            taskexe.FireEvent();
+                            task.FireEvent();
                         });
                         // The slot is released and the flags read under the lock, so a Start that has just
                         // found no free slot has marked itself paused by now. A dispatcher that is idle,

@@ -41,7 +41,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
                 //添加一个新的任务执行
                 WorkEventArgs args = new WorkEventArgs();
                 // The work itself is passed along so the handler can find its node in the list.
-                args.Result = work as Work;
+                args.Result = work;
                 resumed(this, args);
             }
             return isSuccess;

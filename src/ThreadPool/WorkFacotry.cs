@@ -22,7 +22,6 @@ namespace Com.ZalnoVel.Service.ThreadPool
         public async override Task<T> Read()
         {
             T next = null;
-            LinkedListNode<T> node = null;
 
             // The lock covers both choosing the next job and unlinking it, so two workers cannot
             // take the same job.
@@ -47,8 +46,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
 
                     // The job read is unlinked at once: a cancelled one is dropped, and one handed out
                     // is no longer in the list that Insert rebuilds, so it cannot run twice.
-                    node = this.CurrentNode;
-                    Remove(node);
+                    Remove(this.CurrentNode);
                 }
                 while (next.IsCanceled);
             }
