@@ -214,7 +214,7 @@ namespace Com.ZalnoVel.Service.Database
             ICollection<Book> bs = DBUtils.Fetch<Book>(condition, parms);
 
             //查找用户最近一次访问书籍
-            condition = string.Format(" s_user_id = ? And b_is_deleted = 0", new object[0]);
+            condition = " s_user_id = ? And b_is_deleted = 0";
             // Reuses parms, which still holds only the user id, for the UserBook query.
             ICollection<UserBook> userbooks = DBUtils.Fetch<UserBook>(condition, parms);
 
@@ -385,7 +385,7 @@ namespace Com.ZalnoVel.Service.Database
         /// 批量更新UserBook,根据book的猜测规则复制内容
         /// <see cref="DBService.SaveOrUpdateUserBook"/>
         /// </summary>
-        /// <param name="books">从服务端获取的book集合</param>
+        /// <param name="book">从服务端获取的book集合</param>
         public static bool UpdateUserBook(string userId, Book book)
         {
             if (book == null)
@@ -401,7 +401,7 @@ namespace Com.ZalnoVel.Service.Database
         /// 批量更新UserBook(串行执行)
         /// </summary>
         /// <param name="userId">用户ID</param>
-        /// <param name="tarbooks">服务器返回书籍信息</param>
+        /// <param name="books">服务器返回书籍信息</param>
         /// <returns>更新是否成功</returns>
         public static bool UpdateUserBooks(string userId, ICollection<Book> books)
         {

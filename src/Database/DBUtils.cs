@@ -51,12 +51,12 @@ namespace Com.ZalnoVel.Service.Database
         {
             // An empty condition and null parameters are passed on, and the default "biz" database
             // is used.
-            return Count<T>("", (IList<object>)null, "biz");
+            return Count<T>("", null, "biz");
         }
 
         internal static int Count<T>(string dbId)
         {
-            return Count<T>("", (IList<object>)null, dbId);
+            return Count<T>("", null, dbId);
         }
 
         internal static int Count<T>(string where, IList<object> parameters)
@@ -182,7 +182,7 @@ namespace Com.ZalnoVel.Service.Database
 
         internal static IList<T> Fetch<T>(string where) where T : ModelBase
         {
-            return Fetch<T>(where, (IList<object>)null, "biz");
+            return Fetch<T>(where, null, "biz");
         }
 
         internal static IList<T> Fetch<T>(string where, IList<object> parameters) where T : ModelBase
@@ -192,7 +192,7 @@ namespace Com.ZalnoVel.Service.Database
 
         internal static IList<T> Fetch<T>(string where, string dbId) where T : ModelBase
         {
-            return Fetch<T>(where, (IList<object>)null, dbId);
+            return Fetch<T>(where, null, dbId);
         }
 
         internal static IList<T> Fetch<T>(string where, IList<object> parameters, string dbId) where T : ModelBase
@@ -202,7 +202,7 @@ namespace Com.ZalnoVel.Service.Database
 
         internal static T FetchUnique<T>(string where) where T : ModelBase
         {
-            return FetchUnique<T>(where, (IList<object>)null, "biz");
+            return FetchUnique<T>(where, null, "biz");
         }
 
         internal static T FetchUnique<T>(string where, IList<object> parameters) where T : ModelBase
@@ -212,7 +212,7 @@ namespace Com.ZalnoVel.Service.Database
 
         internal static T FetchUnique<T>(string where, string dbId) where T : ModelBase
         {
-            return FetchUnique<T>(where, (IList<object>)null, dbId);
+            return FetchUnique<T>(where, null, dbId);
         }
 
         /// <summary>

@@ -38,8 +38,8 @@ namespace Com.ZalnoVel.Service.Database
 		/// </summary>
 		public async Task InitAsync()
 		{
-            var assembly1 = Assembly.Load(new AssemblyName("BizModel"));
-            ParseTables(assembly1);
+            var assembly = Assembly.Load(new AssemblyName("BizModel"));
+            ParseTables(assembly);
             InitTables();//create table if not exits
         }
 
@@ -186,7 +186,7 @@ namespace Com.ZalnoVel.Service.Database
 					sb.Append(",");
 				}
 			}
-			// Same trim as above. A table with only a primary key column would lose its "(" here.
+			// Same trim as above. A table with only a primary key column leaves nothing to trim and throws here.
 			sb.Length = sb.Length - 1;
 			return sb.ToString();
 		}
@@ -304,7 +304,7 @@ namespace Com.ZalnoVel.Service.Database
         protected bool Execute(string sql)
 		{
             Sqlite.Statement stmt = _dbEngine.PrepareStatement(sql);
-            var done = stmt.Execute() == true;
+            var done = stmt.Execute();
             stmt.Dispose();
             return done;
         }
@@ -373,7 +373,7 @@ namespace Com.ZalnoVel.Service.Database
             var success = stmt.Execute();
             int newKey = -1;
             if (success)
-        newKey = (int)Convert.ToInt64(_dbEngine.LastInsertRowId);
+        newKey = (int)_dbEngine.LastInsertRowId;
             stmt.Dispose();
             //3.fill id
             entity.Id = newKey;
@@ -424,8 +424,8 @@ namespace Com.ZalnoVel.Service.Database
             Sqlite.Statement stmt = _dbEngine.PrepareStatement(sql);
             //2.bind parameters select data and fill entity
             stmt.BindParamInt(1, id);
-            bool done = stmt.GetNextRow();
-            if (done)
+            bool hasRow = stmt.GetNextRow();
+            if (hasRow)
 			{
 				ParseToInstance(table, stmt, entity);
 			}
@@ -592,9 +592,9 @@ namespace Com.ZalnoVel.Service.Database
         {
             Statement stmt = _dbEngine.PrepareStatement(sql);
             BindParam(stmt, parameters);
-            bool done = stmt.GetNextRow();
+            bool hasRow = stmt.GetNextRow();
             int count = 0;
-            if (done)
+            if (hasRow)
             {
                 count = stmt.GetIntAt(0);
             }
@@ -615,14 +615,14 @@ namespace Com.ZalnoVel.Service.Database
             //bind parameter
             this.BindParam(stmt, parameters);
             //build the results
-            var done = stmt.GetNextRow();
+            var hasRow = stmt.GetNextRow();
             IList<T> listEntity = new List<T>();
-            while (done)
+            while (hasRow)
             {
                 ModelBase entity = table.Instance;
                 ParseToInstance(table, stmt, entity);
                 listEntity.Add((T)entity);
-                done = stmt.GetNextRow();
+                hasRow = stmt.GetNextRow();
             }
             stmt.Dispose();
             //return results
