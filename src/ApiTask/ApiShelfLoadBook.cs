@@ -61,8 +61,7 @@ namespace Com.ZalnoVel.Service.ApiTask
 
             // The user ID travels with the model so the receiver can tell which user the shelf
             // belongs to.
-            LoadBookResult LBR = new LoadBookResult() { UserID = UserID, Model = _model };
-            this.Args.Result = LBR;
+            this.Args.Result = new LoadBookResult() { UserID = UserID, Model = _model };
             this.Args.Status = ThreadPool.WorkStatus.SUCCESS;
         }
     }

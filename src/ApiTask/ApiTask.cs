@@ -182,9 +182,9 @@ namespace Com.ZalnoVel.Service.ApiTask
             // PfxPasswd is stored as Base64 of the UTF-8 password text, so it is decoded in two
             // steps before the PFX is opened.
             byte[] decodedPfxBytes = Convert.FromBase64String(currentUser.PfxBase64);
-            byte[] decryptedPfxBytes = Convert.FromBase64String(currentUser.PfxPasswd);
-            var tmpPasswd = Encoding.UTF8.GetString(decryptedPfxBytes, 0, decryptedPfxBytes.Length);
-            BCX509Cert cert = X509Certificate.ParsePfx(decodedPfxBytes, tmpPasswd);
+            byte[] pfxPasswdBytes = Convert.FromBase64String(currentUser.PfxPasswd);
+            var pfxPasswd = Encoding.UTF8.GetString(pfxPasswdBytes, 0, pfxPasswdBytes.Length);
+            BCX509Cert cert = X509Certificate.ParsePfx(decodedPfxBytes, pfxPasswd);
             // All four certificate fields must be present; if any is empty the job ends without
             // calling the server and Args.Status stays unchanged.
             if (!string.IsNullOrEmpty(cert.deviceType) && !string.IsNullOrEmpty(cert.sdid)

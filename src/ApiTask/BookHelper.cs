@@ -136,20 +136,20 @@ namespace Com.ZalnoVel.Service.ApiTask
                 return false;
             }            
 
-            int newChapterCount = 0;
+            int oldChapterCount = 0;
 
             // The stored chapter count is updated before the chapters themselves; the later save
             // runs only if this step reports true, because && short-circuits.
-            var more = DBService.UpdateBoookChapterCount(RpId, BookId, chapters.Count, out newChapterCount);
-            DBService.UpdateUserBookChapterInfo(UserId, RpId, BookId, chapters.Count, newChapterCount);
-            more = more && DBService.UpdateBookChapters(ApiPoolData.Instance.SDID, RpId, BookId, chapters);
+            var saved = DBService.UpdateBoookChapterCount(RpId, BookId, chapters.Count, out oldChapterCount);
+            DBService.UpdateUserBookChapterInfo(UserId, RpId, BookId, chapters.Count, oldChapterCount);
+            saved = saved && DBService.UpdateBookChapters(ApiPoolData.Instance.SDID, RpId, BookId, chapters);
 
             // A single-book call reports the outcome and never touches the state manager beyond
             // the failure paths above.
             if (Independence)
-                return more;
+                return saved;
 
-            if (!more)
+            if (!saved)
             {
                 StateManager.Instance.Unregister(RpId, BookId);
                 return false;
@@ -163,7 +163,7 @@ namespace Com.ZalnoVel.Service.ApiTask
                 StateManager.Instance.Unregister(RpId, BookId);
             }
 
-            return more;
+            return saved;
         }
 
         /// <summary>

@@ -36,9 +36,9 @@ namespace Com.ZalnoVel.Service.ApiTask
             // first 3. A shorter list is used as is.
             if (Chapters.Length > ChapterNum)
             {
-                int[] realembered = new int[ChapterNum];
-                Array.Copy(Chapters, realembered, ChapterNum);
-                Chapters = realembered;
+                int[] firstChapters = new int[ChapterNum];
+                Array.Copy(Chapters, firstChapters, ChapterNum);
+                Chapters = firstChapters;
             }
 
             string SDID = ApiPoolData.Instance.SDID;

@@ -76,12 +76,11 @@ namespace Com.ZalnoVel.Service.ApiTask
 
             if (isCompressed)
             {
-                string s = result;
                 // Returns null for an empty payload so the caller skips parsing; decoding an empty
                 // string would give no bytes to inflate.
-                if (string.IsNullOrEmpty(s)) return null;
+                if (string.IsNullOrEmpty(raw)) return null;
 
-                byte[] data = Convert.FromBase64String(s);
+                byte[] data = Convert.FromBase64String(raw);
                 using (ZlibStream _ZS = new ZlibStream(data.AsBuffer().AsStream(), CompressionMode.Decompress))
                 {
                     using (MemoryStream _MS = new MemoryStream())

@@ -9,7 +9,7 @@ using Com.ZalnoVel.Net;
 namespace Com.ZalnoVel.Service.ApiTask
 {
     /// <summary>
-    /// Constructor does not call ConstructArgs, unlike the v4 tasks, so Args is only set up if the
+    /// Constructor does not call ConstructArgs, unlike RequestBookChapter, so Args is only set up if the
     /// base class does so.
     /// </summary>
     public class RequestBookListByCategoryID : Work

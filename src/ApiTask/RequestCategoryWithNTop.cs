@@ -49,16 +49,16 @@ namespace Com.ZalnoVel.Service.ApiTask
 
                     if (item.Books.Count > 0)
                     {
-                        BookInList val0 = item.Books.ElementAt(0);
-                        int bookId = val0.BookId;
-                        string imageUrl = bookId.ToString();
+                        BookInList firstBook = item.Books.ElementAt(0);
+                        int bookId = firstBook.BookId;
+                        string paddedBookId = bookId.ToString();
 		                // Left-pads the book id to at least seven digits so the path split below
 		                // works; 1234 becomes "0001234", giving "0001/234".
-		                while(imageUrl.Length<7)
+		                while(paddedBookId.Length<7)
 			            {
-				             imageUrl = "0" + imageUrl;
+				             paddedBookId = "0" + paddedBookId;
 			            }
-                        item.ImageUrl="http://img1.covers.example/"+val0.RpID+"/"+imageUrl.Substring(0,4)+"/"+imageUrl.Substring(4,imageUrl.Length-4)+"/cover.jpg";
+                        item.ImageUrl="http://img1.covers.example/"+firstBook.RpID+"/"+paddedBookId.Substring(0,4)+"/"+paddedBookId.Substring(4,paddedBookId.Length-4)+"/cover.jpg";
 
                         string txt = "";
                         // Preview text holds at most the first three book names, each followed by

@@ -43,14 +43,14 @@ namespace Com.ZalnoVel.Service.ApiTask
                     item.Books = res.ToArray<BookInList>("data.entry[0].lists["+i+"].books");
                     if (item.Books.Count > 0)
                     {
-                        BookInList val0 = item.Books.ElementAt(0);
-                        int bookId = val0.BookId;
-                        string imageUrl = bookId.ToString();
+                        BookInList firstBook = item.Books.ElementAt(0);
+                        int bookId = firstBook.BookId;
+                        string paddedBookId = bookId.ToString();
                         // Pads the book id to at least seven digits for the four-digit and
                         // remainder path parts; 56 becomes "0000056", giving "0000/056".
-                        while(imageUrl.Length<7)
-                            imageUrl = "0" + imageUrl;
-                        item.ImageUrl="http://img1.covers.example/"+val0.RpID+"/"+imageUrl.Substring(0,4)+"/"+imageUrl.Substring(4,imageUrl.Length-4)+"/cover.jpg";
+                        while(paddedBookId.Length<7)
+                            paddedBookId = "0" + paddedBookId;
+                        item.ImageUrl="http://img1.covers.example/"+firstBook.RpID+"/"+paddedBookId.Substring(0,4)+"/"+paddedBookId.Substring(4,paddedBookId.Length-4)+"/cover.jpg";
 
                         string txt = "";
                         // Preview text holds at most the first three book names.

@@ -36,7 +36,7 @@ namespace Com.ZalnoVel.Service.ApiTask
         public override async Task Execute()
         {
             // The book key is sent as "RpId_BookId", e.g. 12 and 345 give "12_345".
-            HttpRes res = await ApiPool.Instance.RecommandIntellibookList(this.RpId.ToString() + "_" + this.BookId.ToString(), 1205.ToString(), 15, 1, 15);
+            HttpRes res = await ApiPool.Instance.RecommandIntellibookList(this.RpId.ToString() + "_" + this.BookId.ToString(), "1205", 15, 1, 15);
             // The result is set only when the response is ok; otherwise it stays null.
             ICollection<Book> ls = res.ToArray<Book>("data.entry");
             if (res.IsOk)
