@@ -108,16 +108,16 @@ namespace Com.ZalnoVel.Service.EBook
 
                     package.SetLicense(key);
 
-                    using (MemoryStream memoryStream2 = new MemoryStream())
+                    using (MemoryStream contentStream = new MemoryStream())
                     {
                         // Only file 0 of the package is read, segment by segment in order, and the
                         // segments are joined into one byte array.
                         for (int i = 0; i < package.GetSegmentCount(0); ++i)
                         {
                             byte[] data = package.ReadFileContent(package.GetFile(0), i);
-                            await memoryStream2.WriteAsync(data, 0, data.Length);
+                            await contentStream.WriteAsync(data, 0, data.Length);
                         }
-                        result.Content = memoryStream2.ToArray();
+                        result.Content = contentStream.ToArray();
                     }
                 }
                 catch (Exception ex)
@@ -147,9 +147,9 @@ namespace Com.ZalnoVel.Service.EBook
             srcData = srcData.Substring(index - 1, (lastIndex + firstSplit.Length) - index + 1);
 
             xmlDoc.LoadXml(srcData);
-            IXmlNode xml_dial = xmlDoc.SelectSingleNode("//text");
+            IXmlNode textNode = xmlDoc.SelectSingleNode("//text");
             // Leading and trailing newlines are trimmed, but spaces are kept.
-            return xml_dial.InnerText.Trim('\n', '\r');
+            return textNode.InnerText.Trim('\n', '\r');
             
         }
 
@@ -177,8 +177,7 @@ namespace Com.ZalnoVel.Service.EBook
         /// </summary>
         public static async Task<SnbResult> OpenPDFChapter(string strSDID, int rpId, int bookId, int chapterId)
         {
-            SnbResult result = await OpenChapter(strSDID, rpId, bookId, chapterId);
-            return result;
+            return await OpenChapter(strSDID, rpId, bookId, chapterId);
         }
     }
 }
