@@ -12,7 +12,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         /// <summary>
         /// 取消化任务并返回是否可取消
         /// </summary>
-        /// <returns>true:如果这个任务已经取消False:如果这个任务已经在上一步victory</returns> 
+        /// <returns>true:如果这个任务已经取消False:如果这个任务已经在上一步执行</returns> 
         public virtual bool Cancel()
         {
             // Cancel only wins from the idle state 0 or the resumed state 64. A work that has

@@ -20,13 +20,13 @@ namespace Com.ZalnoVel.Service.ThreadPool
         /// <summary>
         /// 暂停任务
         /// </summary>
-        /// <returns>true:body，false：任务无法暂停或任务已暂不存在</returns>
+        /// <returns>true:成功，false：任务无法暂停或任务已暂不存在</returns>
         bool Suspend();
 
         /// <summary>
         /// 恢复任务
         /// </summary>
-        /// <returns>true:body，false：任务已是恢复状态</returns>
+        /// <returns>true:成功，false：任务已是恢复状态</returns>
         bool Resume();
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace Com.ZalnoVel.Service.ThreadPool
         /// <summary>
         /// 取消任务
         /// </summary>
-        /// <returns>true:body成功/falsge</returns>
+        /// <returns>true:成功/false</returns>
          bool Cancel();
 
         /// <summary>
